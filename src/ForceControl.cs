@@ -1,7 +1,6 @@
 using EntityStates;
 using R2API;
 using RoR2;
-using RoR2.Orbs;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

@@ -1,11 +1,8 @@
 using EntityStates;
 using R2API;
 using RoR2;
-using RoR2.Networking;
-using RoR2.Orbs;
 using RoR2.Projectile;
 using RoR2.Skills;
-using Shadow.RayRisk.Template.Survivors;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -37,7 +34,7 @@ namespace Shadow.RayRisk {
             this.duration = BaseDuration * (this.IsFinisher ? 1.3f : 1f) / Mathf.Max(0.1f, this.attackSpeedStat);
             Ray aim = this.GetAimRay();
             this.StartAimMode(aim, 2f, false);
-            this.PlayPose(this.IsFinisher ? ForcePose.PunchFinish : this.step == 0 ? ForcePose.PunchRight : ForcePose.PunchLeft, aim.direction, this.duration);
+            this.PlayPose(this.IsFinisher ? ForcePose.PunchBoth : this.step == 0 ? ForcePose.PunchRight : ForcePose.PunchLeft, aim.direction, this.duration);
         }
 
         public override void FixedUpdate() {

@@ -467,7 +467,9 @@ namespace Shadow.RayRisk
             velocity.y = characterMotor.isGrounded ? 0f : Mathf.Clamp(velocity.y, -10f, 10f);
             characterMotor.velocity = velocity;
             if (characterBody) characterBody.isSprinting = true;
-            Finish();
+            // On the ground the dash runs on into its slide; in the air it ends here.
+            if (characterMotor.isGrounded) outer.SetNextState(new ForceDashSlide());
+            else Finish();
         }
 
         public override void OnExit()

@@ -1,11 +1,8 @@
 using EntityStates;
-using EntityStates.Mage;
 using R2API;
 using RoR2;
-using RoR2.Orbs;
 using RoR2.Projectile;
 using RoR2.Skills;
-using Shadow.RayRisk.Template.Survivors;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Networking;

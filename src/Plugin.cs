@@ -4,12 +4,10 @@ using HarmonyLib;
 using R2API;
 using R2API.Utils;
 using RoR2;
-using RoR2.Orbs;
 using RoR2.Projectile;
 using RoR2.UI;
 using Shadow.RayRisk.Template;
 using Shadow.RayRisk.Template.Modules;
-using Shadow.RayRisk.Template.Survivors;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -106,6 +104,12 @@ namespace Shadow.RayRisk {
             // ForceStun multiplies damage by 1 plus this value, so the default 0.25 means 1.25
             // times damage.
             StunnedDamageBonus = Config.Bind("Force", "StunnedDamageBonus", 0.25f, "Extra damage taken by an enemy stunned by Rey's Force or lightning abilities (0.5 = +50%).");
+            // Rey is built once the config is bound, and before the content pack provider that
+            // hands what she registers to the game.
+            new ReySurvivor().Initialize();
+            // The game loads content some frames after the plug-ins wake, so the punch clones
+            // are registered by then.
+            StartCoroutine(ReyPunch.Load());
             new ContentPacks().Initialize();
             // This is a static event, so it is unsubscribed in OnDestroy to keep the handler from
             // outliving the plugin.

@@ -1,10 +1,8 @@
 using BepInEx;
 using BepInEx.Configuration;
-using HG;
 using KinematicCharacterController;
 using R2API;
 using RoR2;
-using RoR2.CharacterAI;
 using RoR2.Projectile;
 using RoR2.Skills;
 using RoR2.UI;

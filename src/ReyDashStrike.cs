@@ -84,7 +84,7 @@ namespace Shadow.RayRisk {
 				characterMotor.Motor.ForceUnground();
 			}
 			if (clip != null && Rig() != null) {
-				rig.PlayClip(clip, Speed, looping: false, startTime: launchAt);
+				rig.PlayClip(clip, Speed, loop: false, startAt: launchAt);
 				rig.ClipLegWeight = 1f;
 			}
 			attack = new OverlapAttack {

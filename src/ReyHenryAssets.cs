@@ -8,7 +8,6 @@ using BepInEx;
 using R2API;
 using R2API.Utils;
 using RoR2;
-using RoR2.ExpansionManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Rendering;

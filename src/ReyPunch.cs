@@ -1,4 +1,5 @@
 using R2API;
+using RoR2;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;

@@ -166,11 +166,11 @@ namespace Shadow.RayRisk
 			pull0.icon = pull0.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill0") ?? icon;
 			// Variants are added in the listed order, so the first skill in each call is at index
 			// 0 of its family.
-			Skills.AddPrimarySkills(bodyPrefab, saber, saberCombo);
+			Skills.AddPrimarySkills(bodyPrefab, saber, saberCombo, punch, push0);
 			var push = Force(1, typeof(ForcePush), "Weapon", 5f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
 			var block = Force("Block", "RAYRISK_BLOCK", "RAYRISK_BLOCK_DESC", typeof(ReyBlock), "Weapon", 0f, "Block", "Hold to raise Rey's lightsaber guard and face where you aim, moving slowly. Blocks all damage from in front of her and 80% of damage from behind. The guard lasts 3 seconds and refills when lowered; if it runs out it breaks until partly refilled. Raise it just as a hit lands to parry: enemy shots fly back at whoever fired them and melee attackers are stunned.");
 			block.mustKeyPress = true; block.icon = block.icon ?? BundleIcon("texSecondaryIcon") ?? icon; BlockSkill = block;
-			Skills.AddSecondarySkills(bodyPrefab, push, pull0, channel, block);
+			Skills.AddSecondarySkills(bodyPrefab, push, pull0, channel, block, gun);
 			var dash = Force(2, typeof(ForceDash), "Body", 0f, "Force Dash", "Burst a short way in the direction you aim, or hold to keep dashing where you aim for up to 3 seconds. No cooldown. While dashing Rey is a blur: she takes no damage, throws nearby enemies away, and turns enemy projectiles back on their owners.");
 			var evade = Force("Evade", "RAYRISK_EVADE", "RAYRISK_EVADE_DESC", typeof(ReyEvade), "Body", 3f, "Evade", "Side-step about 4 meters toward the way you are moving, or backward when standing still. Press again during the step to roll. Rey cannot be damaged while evading or rolling. 2 charges.");
 			// Set after creation because Force always builds one stock. With rechargeStock 1, each
@@ -179,14 +179,14 @@ namespace Shadow.RayRisk
 			var dashStrike = Force("DashStrike", "RAYRISK_DASHSTRIKE", "RAYRISK_DASHSTRIKE_DESC", typeof(ReyDashStrike), "Body", 2f, "Dash Strike", "Lunge with Rey's lightsaber, cutting everything in her path. On the ground she springs up and forward toward where you aim; in the air she lunges straight along your aim, even downward. Rey cannot be damaged during the lunge.");
 			dashStrike.icon = dashStrike.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill2") ?? icon; DashStrikeSkill = dashStrike;
 			Skills.AddUtilitySkills(bodyPrefab, dash, evade, dashStrike);
-			Force(3, typeof(ForceMeditation), ChannelMachine, 3f, "Force Meditation", "Float in meditation, lift nearby enemies into the air, and damage them while they hover.");
+			var meditation = Force(3, typeof(ForceMeditation), ChannelMachine, 3f, "Force Meditation", "Float in meditation, lift nearby enemies into the air, and damage them while they hover.");
 			var storm = Force("ForceStorm", typeof(ForceStorm), ChannelMachine, 20f, "Force Storm", "Lift and damage enemies across a wide area for five seconds.");
-			Force("ForceChoke", typeof(ForceChoke), ChannelMachine, 3f, "Force Choke", "Suspend enemies within double your base Force range and deal rapid chip damage for 2.4 seconds.");
+			var choke = Force("ForceChoke", typeof(ForceChoke), ChannelMachine, 3f, "Force Choke", "Suspend enemies within double your base Force range and deal rapid chip damage for 2.4 seconds.");
 			var push1 = Force("ForcePushSpecial", "RAYRISK_PUSH_SPECIAL", "RAYRISK_PUSH_SPECIAL_DESC", typeof(ForcePush), "Weapon", 5f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
 			push1.icon = push1.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill1") ?? icon;
 			var pull1 = Force("ForcePullSpecial", "RAYRISK_PULL_SPECIAL", "RAYRISK_PULL_SPECIAL_DESC", typeof(ForcePull), "Weapon", 4f, "Force Pull", "Damage visible enemies within 6 degrees of the crosshair and pull them toward you. Bosses resist the pull.");
 			pull1.icon = pull1.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill0") ?? icon;
-			Skills.AddSpecialSkills(bodyPrefab, storm0, special, storm, push1, pull1);
+			Skills.AddSpecialSkills(bodyPrefab, storm0, special, storm, push1, pull1, meditation, choke);
 		}
 		/// <summary>
 		/// Returns null when the bundle or the sprite is missing, so callers can chain ?? to a
