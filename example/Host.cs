@@ -7,7 +7,6 @@ using EntityStates;
 using RoR2;
 using RoR2.ContentManagement;
 using RoR2.Projectile;
-using RoR2.Skills;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;

@@ -33,22 +33,9 @@ namespace BepInEx
         public enum DependencyFlags
         {
             HardDependency = 1,
-            SoftDependency = 2,
         }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-    }
-
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
+        // Dependencies are the host's to provide; nothing is checked.
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -63,11 +50,9 @@ namespace BepInEx
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? throw new InvalidOperationException("Plugin " + GetType().FullName + " has no BepInPlugin attribute.");
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
-            Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Logger = new ManualLogSource(metadata.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
@@ -75,33 +60,14 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel
-    {
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-    }
-
     // Writes "[Level:Source] message" lines to the console.
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
-        public void Log(LogLevel level, object data) => Console.Out.WriteLine("[" + level + ":" + SourceName + "] " + data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-    }
-
-    public static class Logger
-    {
-        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+        readonly string source;
+        public ManualLogSource(string sourceName) { source = sourceName; }
+        void Log(string level, object data) => Console.Out.WriteLine("[" + level + ":" + source + "] " + data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogInfo(object data) => Log("Info", data);
     }
 }
 
@@ -109,16 +75,13 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be larger than minValue");
             MinValue = minValue;
@@ -132,45 +95,31 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigFile.Write(MinValue) + " to " + ConfigFile.Write(MaxValue);
     }
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
-    }
-
-    public class ConfigDefinition
-    {
-        public ConfigDefinition(string section, string key) { Section = section; Key = key; }
-        public string Section { get; }
-        public string Key { get; }
-        public override string ToString() => Section + "." + Key;
     }
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, Type settingType, object defaultValue, ConfigDescription description)
         {
             ConfigFile = configFile;
-            Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
-            Description = description ?? ConfigDescription.Empty;
+            Description = description ?? new ConfigDescription("");
         }
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
@@ -185,8 +134,8 @@ namespace BepInEx.Configuration
     {
         T value;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+        internal ConfigEntry(ConfigFile configFile, T defaultValue, ConfigDescription description)
+            : base(configFile, typeof(T), defaultValue, description)
         {
             value = Clamp(defaultValue);
         }
@@ -199,7 +148,7 @@ namespace BepInEx.Configuration
                 T clamped = Clamp(value);
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
-                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
+                ConfigFile.Save();
             }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
@@ -212,24 +161,21 @@ namespace BepInEx.Configuration
         // Values in the file that nothing has bound (yet), kept so they are written back.
         readonly Dictionary<(string section, string key), string> orphans = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
             owner = ownerMetadata;
             if (File.Exists(configPath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (entries.TryGetValue((section, key), out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             entries[(section, key)] = entry;
             if (orphans.Remove((section, key), out string text))
             {
@@ -237,11 +183,12 @@ namespace BepInEx.Configuration
                 try { entry.BoxedValue = Read(text, typeof(T)); }
                 catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { }
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
-        public void Reload()
+        // Every value in the file waits here until something binds it.
+        void Reload()
         {
             string section = "";
             foreach (string raw in File.ReadAllLines(ConfigFilePath))
@@ -254,21 +201,13 @@ namespace BepInEx.Configuration
                     continue;
                 }
                 int equals = line.IndexOf('=');
-                if (equals < 0) continue;
-                (string, string) id = (section, line.Substring(0, equals).Trim());
-                string text = line.Substring(equals + 1).Trim();
-                if (entries.TryGetValue(id, out ConfigEntryBase entry))
-                {
-                    try { entry.BoxedValue = Read(text, entry.SettingType); }
-                    catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { }
-                }
-                else orphans[id] = text;
+                if (equals >= 0) orphans[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
         }
 
         // Sections and keys in alphabetical order, each entry with its description, type, default
         // and range.
-        public void Save()
+        internal void Save()
         {
             var lines = new List<string>();
             if (owner != null)

@@ -12,20 +12,17 @@ using Real = LibHarmony::HarmonyLib;
 
 namespace HarmonyLib
 {
-    // On a patch class: the method to patch, by declaring type and name (and argument types when
-    // the name is overloaded).
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
+    // On a patch class: the method to patch, by declaring type and name.
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class HarmonyPatch : Attribute
     {
-        public HarmonyPatch(Type declaringType, string methodName, params Type[] argumentTypes)
+        public HarmonyPatch(Type declaringType, string methodName)
         {
             DeclaringType = declaringType;
             MethodName = methodName;
-            ArgumentTypes = argumentTypes.Length > 0 ? argumentTypes : null;
         }
         public Type DeclaringType { get; }
         public string MethodName { get; }
-        public Type[] ArgumentTypes { get; }
     }
 
     public class Harmony
@@ -34,12 +31,7 @@ namespace HarmonyLib
         static readonly HashSet<(MethodBase, MethodInfo)> applied = new HashSet<(MethodBase, MethodInfo)>();
         readonly Real.Harmony harmony;
 
-        public Harmony(string id)
-        {
-            Id = id;
-            harmony = new Real.Harmony(id);
-        }
-        public string Id { get; }
+        public Harmony(string id) { harmony = new Real.Harmony(id); }
 
         public static Harmony CreateAndPatchAll(Type type, string harmonyInstanceId = null)
         {
@@ -50,14 +42,12 @@ namespace HarmonyLib
 
         // Patches each method named by the class's [HarmonyPatch] with its static Prefix, Postfix
         // and Finalizer.
-        public void PatchAll(Type type)
+        void PatchAll(Type type)
         {
             const BindingFlags any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             foreach (HarmonyPatch patch in type.GetCustomAttributes<HarmonyPatch>())
             {
-                MethodBase original = (patch.ArgumentTypes != null
-                    ? patch.DeclaringType.GetMethod(patch.MethodName, any, null, patch.ArgumentTypes, null)
-                    : patch.DeclaringType.GetMethods(any).FirstOrDefault(m => m.Name == patch.MethodName))
+                MethodBase original = patch.DeclaringType.GetMethods(any).FirstOrDefault(m => m.Name == patch.MethodName)
                     ?? throw new MissingMethodException(patch.DeclaringType.FullName, patch.MethodName);
                 Real.HarmonyMethod Part(string name)
                 {

@@ -60,7 +60,6 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
         public Object LoadAsset(string name, Type type) =>
             assets.FirstOrDefault(asset => type.IsInstanceOfType(asset) && string.Equals(asset.name, name, StringComparison.OrdinalIgnoreCase));
-        public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
     }
 
     // Builds a bundle's assets from its description: first every object, then their members, so
@@ -227,21 +226,12 @@ namespace UnityEngine
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus
-    {
-        None = 0,
-        Succeeded = 1,
-        Failed = 2,
-    }
-
     // Loads finish at once; a coroutine that yields the handle goes on at the next step.
     public struct AsyncOperationHandle<TObject> : IPendingYield
     {
         internal AsyncOperationHandle(TObject result) { Result = result; }
         public TObject Result { get; }
         public bool IsDone => true;
-        public AsyncOperationStatus Status => Result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
-        public TObject WaitForCompletion() => Result;
     }
 }
 

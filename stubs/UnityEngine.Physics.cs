@@ -1,5 +1,5 @@
 // Stands in for the engine's physics (UnityEngine): Collider, BoxCollider, SphereCollider,
-// CapsuleCollider, Rigidbody, Joint, RaycastHit, QueryTriggerInteraction and the Physics queries.
+// Rigidbody, Joint, RaycastHit, QueryTriggerInteraction and the Physics queries.
 // Colliders take part while enabled and active in the hierarchy, in world space through their
 // transform (position, rotation and scale). Queries hit triggers unless told to ignore them, as
 // with the engine's default setting. Rigidbodies only move: each step gravity is added to the
@@ -24,8 +24,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public abstract class Collider : Component
@@ -33,7 +31,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
 
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         public Bounds bounds
         {
             get
@@ -166,125 +163,11 @@ namespace UnityEngine
         internal override bool Overlaps(Box box) => (box.Closest(Center()) - Center()).magnitude <= WorldRadius();
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        // The axis the capsule lies along: 0 x, 1 y, 2 z.
-        public int direction { get; set; } = 1;
-
-        // The two end points of the inner segment and the world radius.
-        internal void Segment(out Vector3 a, out Vector3 b, out float r)
-        {
-            Vector3 scale = transform.lossyScale;
-            float axisScale = Math.Abs(scale[direction]);
-            float sideScale = Math.Max(Math.Abs(scale[(direction + 1) % 3]), Math.Abs(scale[(direction + 2) % 3]));
-            r = radius * sideScale;
-            float half = Math.Max(0f, height * 0.5f * axisScale - r);
-            Vector3 localAxis = Vector3.zero;
-            localAxis[direction] = 1f;
-            Vector3 axis = transform.rotation * localAxis, c = Center();
-            a = c - axis * half;
-            b = c + axis * half;
-        }
-        internal override Vector3 Center() => transform.TransformPoint(center);
-        internal override Vector3 HalfExtents()
-        {
-            Segment(out Vector3 a, out Vector3 b, out float r);
-            Vector3 d = (b - a) * 0.5f;
-            return new Vector3(Math.Abs(d.x), Math.Abs(d.y), Math.Abs(d.z)) + Vector3.one * r;
-        }
-        internal override bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
-        {
-            Segment(out Vector3 a, out Vector3 b, out float r);
-            normal = Vector3.zero;
-            distance = float.PositiveInfinity;
-            if ((Physics.ClosestOnSegment(a, b, origin) - origin).sqrMagnitude < r * r) return false;
-            // The nearer of the two end spheres and the side of the cylinder between them.
-            if (Physics.CastSphere(origin, dir, a, r, out float t) && t < distance) distance = t;
-            if (Physics.CastSphere(origin, dir, b, r, out t) && t < distance) distance = t;
-            Vector3 axis = b - a;
-            float length = axis.magnitude;
-            if (length > 1e-6f)
-            {
-                axis /= length;
-                Vector3 o = origin - a;
-                Vector3 dPerp = dir - axis * Vector3.Dot(dir, axis), oPerp = o - axis * Vector3.Dot(o, axis);
-                float qa = Vector3.Dot(dPerp, dPerp), qb = 2f * Vector3.Dot(dPerp, oPerp), qc = Vector3.Dot(oPerp, oPerp) - r * r;
-                float disc = qb * qb - 4f * qa * qc;
-                if (qa > 1e-9f && disc >= 0f)
-                {
-                    t = (-qb - (float)Math.Sqrt(disc)) / (2f * qa);
-                    float along = Vector3.Dot(o + dir * t, axis);
-                    if (t >= 0f && along >= 0f && along <= length && t < distance) distance = t;
-                }
-            }
-            if (distance > maxDistance) return false;
-            Vector3 point = origin + dir * distance;
-            normal = (point - Physics.ClosestOnSegment(a, b, point)).normalized;
-            return true;
-        }
-        internal override bool Overlaps(Vector3 point, float r)
-        {
-            Segment(out Vector3 a, out Vector3 b, out float own);
-            return (Physics.ClosestOnSegment(a, b, point) - point).magnitude <= own + r;
-        }
-        // Sampled along the segment: close enough for hit boxes.
-        internal override bool Overlaps(Box box)
-        {
-            Segment(out Vector3 a, out Vector3 b, out float r);
-            for (int i = 0; i <= 8; i++)
-            {
-                Vector3 p = Vector3.Lerp(a, b, i / 8f);
-                if ((box.Closest(p) - p).magnitude <= r) return true;
-            }
-            return false;
-        }
-    }
-
-    public enum RigidbodyInterpolation
-    {
-        None = 0,
-        Interpolate = 1,
-        Extrapolate = 2,
-    }
-
-    public enum ForceMode
-    {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5,
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
-        // Forces act over one step, impulses at once.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float step = Time.fixedDeltaTime;
-            velocity += mode switch
-            {
-                ForceMode.Force => force * (step / mass),
-                ForceMode.Acceleration => force * step,
-                ForceMode.Impulse => force / mass,
-                _ => force,
-            };
-        }
 
         internal override void OnAttach() => Physics.bodies.Add(this);
         internal override void OnDetach() => Physics.bodies.Remove(this);
@@ -312,7 +195,6 @@ namespace UnityEngine
             {
                 if (!body || body.isKinematic || !body.gameObject.activeInHierarchy) continue;
                 if (body.useGravity) body.velocity += gravity * seconds;
-                if (body.drag > 0f) body.velocity *= Math.Max(0f, 1f - body.drag * seconds);
                 body.transform.position += body.velocity * seconds;
             }
         }
@@ -321,35 +203,28 @@ namespace UnityEngine
             colliders.Where(c => c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
                 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore)).ToList();
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        static RaycastHit[] Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
             var hits = new List<RaycastHit>();
             direction = direction.normalized;
             if (direction.sqrMagnitude < 0.5f) return hits.ToArray();
-            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
+            foreach (Collider collider in Candidates(layerMask, triggers))
                 if (collider.Cast(origin, direction, maxDistance, out float distance, out Vector3 normal))
                     hits.Add(new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, collider = collider });
             return hits.ToArray();
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         // The nearest hit.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            RaycastHit[] hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            RaycastHit[] hits = Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
             hitInfo = hits.OrderBy(hit => hit.distance).FirstOrDefault();
             return hits.Length > 0;
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Length > 0;
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+            Hits(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Length > 0;
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -381,12 +256,6 @@ namespace UnityEngine
             if (disc < 0f) return false;
             distance = -b - (float)Math.Sqrt(disc);
             return distance >= 0f;
-        }
-        internal static Vector3 ClosestOnSegment(Vector3 a, Vector3 b, Vector3 point)
-        {
-            Vector3 ab = b - a;
-            float lengthSquared = ab.sqrMagnitude;
-            return lengthSquared < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(point - a, ab) / lengthSquared);
         }
     }
 }

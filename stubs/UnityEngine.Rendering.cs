@@ -15,24 +15,17 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
     }
 
     public enum GraphicsDeviceType
     {
-        Direct3D11 = 2,
         Null = 4,
-        OpenGLCore = 17,
-        Vulkan = 21,
     }
 
     public enum ShaderPropertyType
     {
         Color = 0,
-        Vector = 1,
         Float = 2,
-        Range = 3,
         Texture = 4,
     }
 }
@@ -64,7 +57,6 @@ namespace UnityEngine
         public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = Copy(value); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set => m_BoneWeights = Copy(value); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = Copy(value); }
-        public int vertexCount => m_Vertices.Length;
         public Bounds bounds { get; set; }
         static T[] Copy<T>(T[] values) => values == null ? new T[0] : (T[])values.Clone();
 
@@ -173,7 +165,7 @@ namespace UnityEngine
         internal override Object CloneAsset() => new Material(this);
 
         public Shader shader { get => m_Shader; set => m_Shader = value; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Color color { get => GetColor(Shader.PropertyToID("_Color")); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         // A property exists once the shader declares it (a bundle's material) or something set it.
@@ -187,15 +179,11 @@ namespace UnityEngine
         }
         T Get<T>(int id) => values.TryGetValue(id, out object value) && value is T t ? t : default;
 
-        public void SetFloat(int nameID, float value) => Set(nameID, value, ShaderPropertyType.Float);
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => Get<float>(nameID);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public void SetFloat(string name, float value) => Set(Shader.PropertyToID(name), value, ShaderPropertyType.Float);
         public void SetColor(int nameID, Color value) => Set(nameID, value, ShaderPropertyType.Color);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         // An unset colour reads as clear black, as in the engine.
         public Color GetColor(int nameID) => Get<Color>(nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => Set(nameID, value, ShaderPropertyType.Texture);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);
@@ -204,14 +192,11 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
     }
 
     public enum FilterMode
     {
-        Point = 0,
         Bilinear = 1,
         Trilinear = 2,
     }
@@ -219,7 +204,6 @@ namespace UnityEngine
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
     }
 
     public class Texture : Object
@@ -295,8 +279,6 @@ namespace UnityEngine
 
     public enum RenderTextureReadWrite
     {
-        Default = 0,
-        Linear = 1,
         sRGB = 2,
     }
 
@@ -317,30 +299,15 @@ namespace UnityEngine
     {
         Sprite() { }
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
 
-        // pivot is relative (0..1), as given to the engine; the property reports it in pixels.
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite
-        {
-            name = texture ? texture.name : "",
-            texture = texture,
-            rect = rect,
-            pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-            pixelsPerUnit = pixelsPerUnit,
-        };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
+            new Sprite { name = texture ? texture.name : "", texture = texture };
     }
 
     public class MaterialPropertyBlock
     {
         readonly Dictionary<int, object> values = new Dictionary<int, object>();
-        public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
         public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public Color GetColor(string name) => values.TryGetValue(Shader.PropertyToID(name), out object value) ? (Color)value : default;
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out object value) ? (float)value : 0f;
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             values.Clear();
@@ -350,9 +317,6 @@ namespace UnityEngine
 
     public enum SkinQuality
     {
-        Auto = 0,
-        Bone1 = 1,
-        Bone2 = 2,
         Bone4 = 4,
     }
 
@@ -376,8 +340,7 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
-            if (m_Block != null) properties.CopyFrom(m_Block);
-            else properties.Clear();
+            properties.CopyFrom(m_Block ?? new MaterialPropertyBlock());
         }
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -391,7 +354,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -458,8 +420,6 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot = 0,
-        Directional = 1,
         Point = 2,
     }
 
@@ -475,7 +435,6 @@ namespace UnityEngine
     {
         Hierarchy = 0,
         Local = 1,
-        Shape = 2,
     }
 
     public class ParticleSystem : Component
@@ -544,7 +503,6 @@ namespace UnityEngine
 
     public enum EventType
     {
-        Layout = 8,
         Repaint = 7,
     }
 

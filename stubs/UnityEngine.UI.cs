@@ -9,18 +9,13 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class Image : Graphic { }
 
     public class Selectable : MonoBehaviour
     {
         public Graphic targetGraphic { get; set; }
-        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable { }

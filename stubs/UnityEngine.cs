@@ -69,12 +69,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Cloner.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Cloner.Clone(original, parent, true, position, rotation);
 
         // Assets (meshes, materials, textures...) are copied field by field; Material overrides
         // this to copy its properties.
@@ -113,7 +109,6 @@ namespace UnityEngine
             HostLoop.objects.Add(this);
         }
 
-        public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveSelf && (transform.m_Parent is null || transform.m_Parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
@@ -146,12 +141,6 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-        public Component[] GetComponents(Type type) => components.Where(type.IsInstanceOfType).ToArray();
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         // Depth first, this object first; without includeInactive, objects switched off (and
@@ -213,7 +202,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentInChildren(type, includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
@@ -240,7 +228,6 @@ namespace UnityEngine
                 Sync();
             }
         }
-        public bool isActiveAndEnabled => m_Live;
 
         // Brings the messages in line with the object's state: Awake once it is first active in
         // the hierarchy, then OnEnable or OnDisable whenever enabled-and-active changes.
@@ -283,15 +270,6 @@ namespace UnityEngine
             if (!coroutine.done) HostLoop.coroutines.Add(coroutine);
             return coroutine;
         }
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.done = true;
-        }
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine coroutine in HostLoop.coroutines)
-                if (coroutine.owner == this) coroutine.done = true;
-        }
     }
 
     public class ScriptableObject : Object
@@ -319,7 +297,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -331,7 +308,7 @@ namespace UnityEngine
             get => m_Parent is null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
             set => localRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => m_Parent is null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
         public Matrix4x4 localToWorldMatrix
@@ -345,29 +322,17 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.position = position;
             this.rotation = rotation;
         }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 direction = worldPosition - position;
-            if (direction.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(direction, worldUp);
-        }
-
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -519,14 +484,11 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float deltaTime { get; internal set; } = HostLoop.StepSeconds;
         public static float fixedDeltaTime => HostLoop.StepSeconds;
-        public static int frameCount { get; internal set; }
     }
 
     // Unity log lines, in the console format of the plug-in loader's logger.
     public static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine("[Info:Unity Log] " + message);
-        public static void LogWarning(object message) => Console.Out.WriteLine("[Warning:Unity Log] " + message);
         public static void LogError(object message) => Console.Out.WriteLine("[Error:Unity Log] " + message);
         public static void LogException(Exception exception) => Console.Out.WriteLine("[Error:Unity Log] " + exception);
     }
@@ -563,7 +525,6 @@ namespace UnityEngine
             Time.deltaTime = StepSeconds;
             Time.time += StepSeconds;
             Time.fixedTime = Time.time;
-            Time.frameCount++;
             foreach (Behaviour behaviour in live.ToArray())
             {
                 if (!behaviour.m_Live || behaviour.m_Started) continue;
