@@ -226,6 +226,19 @@ namespace RayRisk.Tests
         }
 
         [Theory]
+        [InlineData("primary 3", "primary")]
+        [InlineData("special 0", "special")]
+        public void ReysForceSparesHerselfAndHerTeam(string loadout, string slot)
+        {
+            Run($"spawn {loadout}", "enemy Lemurian 0 1 4", "enemy Lemurian 1 1 4", "tick 2");
+            Enemy("Lemurian2").teamComponent.teamIndex = TeamIndex.Player;
+            Run("aim 0 -0.25 1", "press " + slot, "tick 60");
+            Assert.True(Hits(Enemy()) > 0);
+            Assert.Equal(0, Hits(Enemy("Lemurian2")));
+            Assert.Equal(0, Hits(Rey));
+        }
+
+        [Theory]
         [InlineData("secondary", 2, 1)]
         [InlineData("secondary special", 2, 1)]
         [InlineData("secondary", 1, 1)]
