@@ -52,10 +52,11 @@ namespace Shadow.RayRisk
             // Floored at 1 so the closed-form inverse below never divides by zero.
             var increment = Math.Max(1d, Plugin.DamagePerForceLevel.Value);
             // Closed-form inverse of Cost; the two loops correct rounding at exact boundaries. For
-            // 3500 damage at 1000 per level: (sqrt(29) - 1) / 2 ≈ 2.19, which gives level 2.
+            // 3500 damage at 1000 per level: (sqrt(29) - 1) / 2 ≈ 2.19, which gives level 2. The
+            // second stops at MaxLevel, as at a setting of 0 or below every level costs nothing.
             var level = (int)Math.Floor((Math.Sqrt(1 + (8 * damage / increment)) - 1) / 2);
             while (level > 0 && Cost(level) > damage) level--;
-            while (Cost(level + 1) <= damage) level++;
+            while (level < MaxLevel && Cost(level + 1) <= damage) level++;
             // Clamped to 0..MaxLevel however large the total grows.
             return Math.Max(0, Math.Min(level, MaxLevel));
         }

@@ -14,6 +14,7 @@ namespace RayRisk.Tests
     public sealed class RuleTests : Scene
     {
         // At 1000 a level, level n costs 1000 n (n + 1) / 2 in all: 1000, 3000, ... 55000 for ten, the cap.
+        // At 0 a level every level costs nothing, so any total is the cap.
         [Theory]
         [InlineData(999d, 0, "(99% to next)")]
         [InlineData(1000d, 1, "(0% to next)")]
@@ -22,8 +23,10 @@ namespace RayRisk.Tests
         [InlineData(54999d, 9, "(99% to next)")]
         [InlineData(55000d, 10, "(max)")]
         [InlineData(1e9d, 10, "(max)")]
-        public void ForceGrowthCostsGrowByOneStepPerLevelUpToTen(double total, int level, string progress)
+        [InlineData(1d, 10, "(max)", 0f)]
+        public void ForceGrowthCostsGrowByOneStepPerLevelUpToTen(double total, int level, string progress, float perLevel = 1000f)
         {
+            Set(Plugin.DamagePerForceLevel, perLevel);
             Run("spawn", "enemy Golem 0 1 30", "tick 1");
             // The running total on Rey's master, brought to the mark by one last point of damage.
             ForceDamageRecord.For(Rey.master).Total = total - 1d;
