@@ -38,7 +38,7 @@ namespace Example
             Out = output;
             Load();
             string config = Shadow.RayRisk.Plugin.instance.Config.ConfigFilePath;
-            Out.WriteLine("config " + config + ": " + File.ReadAllLines(config).Count(l => l.Contains(" = ")) + " settings");
+            Out.WriteLine("config " + config + ": " + File.ReadAllLines(config).Count(l => !l.StartsWith("#") && l.Contains(" = ")) + " settings");
         }
 
         /// <summary>

@@ -78,7 +78,6 @@ namespace EntityStates
         public float attackSpeedStat = 1f;
         public float damageStat;
         public float critStat;
-        public float moveSpeedStat;
 
         public override void OnEnter()
         {
@@ -88,7 +87,6 @@ namespace EntityStates
             attackSpeedStat = body.attackSpeed;
             damageStat = body.damage;
             critStat = body.crit;
-            moveSpeedStat = body.moveSpeed;
         }
 
         public Ray GetAimRay() => inputBank ? new Ray(inputBank.aimOrigin, inputBank.aimDirection) : new Ray(transform.position, transform.forward);

@@ -57,7 +57,6 @@ namespace RoR2.ContentManagement
 
     public interface IContentPackProvider
     {
-        string identifier { get; }
         IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
         IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
@@ -70,14 +69,10 @@ namespace RoR2.ContentManagement
         public static event CollectContentPackProvidersDelegate collectContentPackProviders;
 
         public static SurvivorDef[] survivorDefs { get; private set; } = new SurvivorDef[0];
-        public static GameObject[] bodyPrefabs { get; private set; } = new GameObject[0];
         public static GameObject[] masterPrefabs { get; private set; } = new GameObject[0];
-        public static GameObject[] projectilePrefabs { get; private set; } = new GameObject[0];
         public static SkillDef[] skillDefs { get; private set; } = new SkillDef[0];
-        public static SkillFamily[] skillFamilies { get; private set; } = new SkillFamily[0];
         public static Type[] entityStateTypes { get; private set; } = new Type[0];
         public static BuffDef[] buffDefs { get; private set; } = new BuffDef[0];
-        public static EffectDef[] effectDefs { get; private set; } = new EffectDef[0];
         public static NetworkSoundEventDef[] networkSoundEventDefs { get; private set; } = new NetworkSoundEventDef[0];
 
         // Each step of every provider runs before the next step of any, as in the game.
@@ -95,14 +90,10 @@ namespace RoR2.ContentManagement
             }
             foreach (IContentPackProvider provider in providers) Run(provider.FinalizeAsync(new FinalizeAsyncArgs()));
             survivorDefs = packs.SelectMany(pack => pack.survivorDefs).ToArray();
-            bodyPrefabs = packs.SelectMany(pack => pack.bodyPrefabs).ToArray();
             masterPrefabs = packs.SelectMany(pack => pack.masterPrefabs).ToArray();
-            projectilePrefabs = packs.SelectMany(pack => pack.projectilePrefabs).ToArray();
             skillDefs = packs.SelectMany(pack => pack.skillDefs).ToArray();
-            skillFamilies = packs.SelectMany(pack => pack.skillFamilies).ToArray();
             entityStateTypes = packs.SelectMany(pack => pack.entityStateTypes).ToArray();
             buffDefs = packs.SelectMany(pack => pack.buffDefs).ToArray();
-            effectDefs = packs.SelectMany(pack => pack.effectDefs).ToArray();
             networkSoundEventDefs = packs.SelectMany(pack => pack.networkSoundEventDefs).ToArray();
             for (int i = 0; i < buffDefs.Length; i++) buffDefs[i].buffIndex = (BuffIndex)i;
             for (int i = 0; i < networkSoundEventDefs.Length; i++) networkSoundEventDefs[i].index = (Audio.NetworkSoundEventIndex)i;

@@ -30,7 +30,6 @@ namespace RoR2.Skills
         public bool fullRestockOnAssign = true;
         public bool cancelSprintingOnActivation = true;
         public bool canceledFromSprinting;
-        public bool isCombatSkill = true;
         public bool mustKeyPress;
         public bool hideCooldown;
 

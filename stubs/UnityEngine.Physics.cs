@@ -2,9 +2,7 @@
 // Rigidbody, Joint, RaycastHit, QueryTriggerInteraction and the Physics queries.
 // Colliders take part while enabled and active in the hierarchy, in world space through their
 // transform (position, rotation and scale). Queries hit triggers unless told to ignore them, as
-// with the engine's default setting. Rigidbodies only move: each step gravity is added to the
-// velocity of non-kinematic bodies that use it, and the velocity moves the object; there is no
-// collision response.
+// with the engine's default setting. A Rigidbody only holds its velocity.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +21,6 @@ namespace UnityEngine
         public Vector3 point;
         public Vector3 normal;
         public float distance;
-        public Collider collider;
     }
 
     public abstract class Collider : Component
@@ -166,11 +163,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-
-        internal override void OnAttach() => Physics.bodies.Add(this);
-        internal override void OnDetach() => Physics.bodies.Remove(this);
     }
 
     public class Joint : Component
@@ -185,19 +177,8 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = ~0;
         internal static readonly List<Collider> colliders = new List<Collider>();
-        internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-
-        internal static void Step(float seconds)
-        {
-            foreach (Rigidbody body in bodies.ToArray())
-            {
-                if (!body || body.isKinematic || !body.gameObject.activeInHierarchy) continue;
-                if (body.useGravity) body.velocity += gravity * seconds;
-                body.transform.position += body.velocity * seconds;
-            }
-        }
 
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers) =>
             colliders.Where(c => c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
@@ -210,7 +191,7 @@ namespace UnityEngine
             if (direction.sqrMagnitude < 0.5f) return hits.ToArray();
             foreach (Collider collider in Candidates(layerMask, triggers))
                 if (collider.Cast(origin, direction, maxDistance, out float distance, out Vector3 normal))
-                    hits.Add(new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance, collider = collider });
+                    hits.Add(new RaycastHit { point = origin + direction * distance, normal = normal, distance = distance });
             return hits.ToArray();
         }
 

@@ -92,7 +92,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -158,14 +157,12 @@ namespace UnityEngine
             return null;
         }
         public T GetComponentInChildren<T>(bool includeInactive = false) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
             Collect(found, includeInactive);
             return found.ToArray();
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         void Collect<T>(List<T> found, bool includeInactive)
         {
             if (!includeInactive && !m_ActiveSelf) return;
@@ -203,13 +200,10 @@ namespace UnityEngine
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentInChildren(type, includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_GameObject.GetComponentInParent(type, includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
     }
 
@@ -322,8 +316,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
@@ -334,7 +326,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             Reparent(parent, worldPositionStays);
@@ -404,20 +395,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
     // Something a coroutine can wait on that finishes by itself (an asset load handle).
     internal interface IPendingYield
     {
@@ -429,7 +406,6 @@ namespace UnityEngine
         internal readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         object waiting;
-        float waitUntil;
         internal bool done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
@@ -440,8 +416,6 @@ namespace UnityEngine
 
         internal bool Ready => waiting switch
         {
-            WaitForSeconds => Time.time >= waitUntil - 1e-4f,
-            CustomYieldInstruction custom => !custom.keepWaiting,
             Coroutine other => other.done,
             IPendingYield pending => pending.IsDone,
             _ => true,
@@ -466,12 +440,11 @@ namespace UnityEngine
                     continue;
                 }
                 waiting = top.Current;
-                if (waiting is IEnumerator nested && waiting is not CustomYieldInstruction)
+                if (waiting is IEnumerator nested)
                 {
                     stack.Push(nested);
                     continue;
                 }
-                if (waiting is WaitForSeconds wait) waitUntil = Time.time + wait.seconds;
                 return;
             }
             done = true;
@@ -481,7 +454,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float fixedTime { get; internal set; }
         public static float deltaTime { get; internal set; } = HostLoop.StepSeconds;
         public static float fixedDeltaTime => HostLoop.StepSeconds;
     }
@@ -524,7 +496,6 @@ namespace UnityEngine
         {
             Time.deltaTime = StepSeconds;
             Time.time += StepSeconds;
-            Time.fixedTime = Time.time;
             foreach (Behaviour behaviour in live.ToArray())
             {
                 if (!behaviour.m_Live || behaviour.m_Started) continue;
@@ -532,7 +503,6 @@ namespace UnityEngine
                 Send(behaviour, "Start");
             }
             Broadcast("FixedUpdate");
-            Physics.Step(StepSeconds);
             Broadcast("Update");
             foreach (Coroutine coroutine in coroutines.ToArray())
             {

@@ -80,8 +80,6 @@ namespace Shadow.RayRisk.Template.Modules
             def.mustKeyPress = info.mustKeyPress;
             def.cancelSprintingOnActivation = info.cancelSprintingOnActivation;
             def.canceledFromSprinting = info.canceledFromSprinting;
-            def.fullRestockOnAssign = true;
-            def.isCombatSkill = true;
             Content.skillDefs.Add(def);
             return def;
         }
