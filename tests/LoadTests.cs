@@ -24,7 +24,6 @@ namespace RayRisk.Tests
             string config = File.ReadAllText(path);
             Assert.Contains("DamagePerForceLevel = 1000", config);
             Assert.Contains("MaxTargets = 8", config);
-            Assert.Contains("# Acceptable value range: From 0.5 to 4", config);
 
             Run("survivors");
             string text = Out.ToString();

@@ -100,12 +100,12 @@ namespace RayRisk.Tests
         public void Job22_WallRunRidesAlongAWall()
         {
             // Running at 7 m/s beside a wall on her left, she jumps: the run takes her at 1.35 times
-            // her sprint speed along the wall, rising first, well past a plain jump's time aloft.
+            // her sprint speed along the wall (a plain jump keeps 7 m/s), and holds her climb low:
+            // 0.8 s on she is under 5 m up, where a plain jump would be nearly 10 m up.
             Run("spawn", "wall 1.3 5 30 0.2 10 80", "move 0 0 1", "tick 30", "press jump", "tick 10");
-            Assert.False(Rey.characterMotor.isGrounded);
             Assert.True(Rey.characterMotor.velocity.z > 12f);
             Run("tick 30");
-            Assert.False(Rey.characterMotor.isGrounded);
+            Assert.True(Rey.transform.position.y < 5f);
         }
 
         [Fact]

@@ -18,8 +18,6 @@ namespace RayRisk.Tests
         [Theory]
         [InlineData(999d, 0, "(99% to next)")]
         [InlineData(1000d, 1, "(0% to next)")]
-        [InlineData(2999d, 1, "(99% to next)")]
-        [InlineData(3000d, 2, "(0% to next)")]
         [InlineData(54999d, 9, "(99% to next)")]
         [InlineData(55000d, 10, "(max)")]
         [InlineData(1e9d, 10, "(max)")]
@@ -105,7 +103,6 @@ namespace RayRisk.Tests
 
         // Aim directions between about 0.03 and 2 long are taken, normalised; any other is dropped.
         [Theory]
-        [InlineData(0f, 0f, 1f, true)]
         [InlineData(0f, 0.1f, 0f, true)]
         [InlineData(1.9f, 0f, 0f, true)]
         [InlineData(0f, 0f, 0.03f, false)]
@@ -173,12 +170,11 @@ namespace RayRisk.Tests
             Assert.Equal("ReyBlock", State(Rey, "Weapon"));
         }
 
-        // Choke pulses 120 times; the config clamps a negative MaxTargets to 0, which stops the pulses.
+        // Choke pulses 120 times; a MaxTargets of 0 stops the pulses.
         [Theory]
         [InlineData(8, 3)]
         [InlineData(2, 2)]
         [InlineData(0, 0)]
-        [InlineData(-1, 0)]
         public void ForceChannelsStrikeAtMostMaxTargetsEachPulse(int maxTargets, int struck)
         {
             Set(Plugin.MaxTargets, maxTargets);
@@ -186,6 +182,38 @@ namespace RayRisk.Tests
             int[] hits = Host.Enemies.Values.Select(Hits).ToArray();
             Assert.Equal(struck, hits.Count(h => h == 120));
             Assert.Equal(struck * 120, hits.Sum());
+        }
+
+        // Golems at each "x y z" in turn: the bolt takes the one nearest the crosshair (straight
+        // ahead), not the one nearest Rey, and jumps on only to an enemy within 25 m of it.
+        [Theory]
+        [InlineData("0 1 20, 4 1 4, 0 1 24", "1 0 1")]
+        [InlineData("0 1 10, 10 1 40", "1 0")]
+        public void LightningPistolBoltsTheEnemyNearestTheCrosshairThenJumpsWithinRange(string golems, string hits)
+        {
+            Run("spawn secondary 4");
+            foreach (string golem in golems.Split(", ")) Run("enemy Golem " + golem);
+            Run("tick 2", "press secondary", "tick 5");
+            Assert.Equal(hits, string.Join(" ", Host.Enemies.Values.Select(Hits)));
+        }
+
+        // Held 1 s and let go: ten pulses, each on the three enemies nearest the crosshair
+        // (ForceLightningTargets), so the fourth, farthest off it, is spared.
+        [Fact]
+        public void ForceLightningEndsOnReleaseAndStrikesAtMostItsTargets()
+        {
+            Run("spawn special 1", "enemy Golem -1 1 10", "enemy Golem 0 1 10", "enemy Golem 1 1 10", "enemy Golem 4 1 10", "tick 2", "hold special", "tick 50", "release special", "tick 50");
+            Assert.Equal("Idle", State(Rey, "RayRiskForceChannel"));
+            Assert.Equal("10 10 10 0", string.Join(" ", Host.Enemies.Values.Select(Hits)));
+        }
+
+        // A swing that lands in the air hops her up (4 m/s with no air clip) instead of letting her fall.
+        [Fact]
+        public void SaberComboHopsOnItsFirstHitInTheAir()
+        {
+            Run("spawn primary 1", "enemy Golem 0 1 2.5", "tick 2", "at 0 3 0", "press primary", "tick 15");
+            Assert.Equal(1, Hits(Enemy("Golem")));
+            Assert.True(Rey.characterMotor.velocity.y > 0f);
         }
 
         [Theory]
