@@ -69,15 +69,16 @@ namespace Shadow.RayRisk
 
         static Dictionary<string, Vector3> fit, henry;
         /// <summary>
-        /// Runs once; later calls return at once. Each line is "kind bone x y z". Kind "fit" gives
-        /// a new joint position, and any other kind gives a reference joint of Henry's bind pose.
+        /// Runs until a whole read succeeds; later calls return at once. Each line is "kind bone x y
+        /// z". Kind "fit" gives a new joint position, and any other kind gives a reference joint of
+        /// Henry's bind pose.
         /// Blank lines and lines starting with # are skipped. Invariant culture keeps comma-decimal
         /// locales from misreading the numbers.
         /// </summary>
         static void LoadFit()
         {
             if (fit != null) return;
-            fit = new Dictionary<string, Vector3>();
+            Dictionary<string, Vector3> fitRead = new Dictionary<string, Vector3>();
             henry = new Dictionary<string, Vector3>();
             foreach (string line in File.ReadAllLines(Path.Combine(AssetDir, "RigFit.txt")))
             {
@@ -87,8 +88,9 @@ namespace Shadow.RayRisk
                 Vector3 v = new Vector3(float.Parse(p[2], System.Globalization.CultureInfo.InvariantCulture),
                                         float.Parse(p[3], System.Globalization.CultureInfo.InvariantCulture),
                                         float.Parse(p[4], System.Globalization.CultureInfo.InvariantCulture));
-                (p[0] == "fit" ? fit : henry)[p[1]] = v;
+                (p[0] == "fit" ? fitRead : henry)[p[1]] = v;
             }
+            fit = fitRead;
         }
 
         /// <summary>

@@ -75,10 +75,11 @@ namespace Shadow.RayRisk
             rotation = Quaternion.Inverse(hand.rotation) * weapon.rotation;
         }
 
-        // Each frame the weapon keeps its hand-relative grip position.
+        // Each frame the weapon keeps its hand-relative grip position and rotation.
         static void Hold(Transform hand, Transform weapon, Vector3 position, Quaternion rotation)
         {
             if (!hand || !weapon) return;
+            weapon.rotation = hand.rotation * rotation;
             weapon.position = hand.TransformPoint(position);
         }
 
@@ -273,7 +274,8 @@ namespace Shadow.RayRisk
                     Quaternion turn = Quaternion.FromToRotation(axis, poses.BladeTarget);
                     // Weight 0.5 turns the blade halfway toward the target.
                     sword.rotation = Quaternion.Slerp(Quaternion.identity, turn, poses.BladeWeight) * sword.rotation;
-                    Hold(swordHand, sword, swordGripPosition, swordGripRotation);
+                    // The turned rotation is kept for this frame; the next frame's Hold sets the grip again.
+                    Hold(swordHand, sword, swordGripPosition, Quaternion.Inverse(swordHand.rotation) * sword.rotation);
                 }
             }
             // Sampled after the blade's final pose for this frame.

@@ -81,7 +81,7 @@ namespace Shadow.RayRisk
                 Vector3 shoulder = Position("upper_arm." + side), elbow = Position("lower_arm." + side), wrist = Position("hand." + side);
                 Vector3 direction = (wrist - elbow).normalized;
                 var sleeveCenters = new[] {
-                    Vector3.Lerp(shoulder, elbow, -0.12f), shoulder, Vector3.Lerp(shoulder, elbow, .5f),
+                    Vector3.LerpUnclamped(shoulder, elbow, -0.12f), shoulder, Vector3.Lerp(shoulder, elbow, .5f),
                     elbow, Vector3.Lerp(elbow, wrist, .5f), wrist, wrist + direction * .12f, wrist + direction * .24f };
                 var sleeveRadii = new[] { .085f, .085f, .08f, .080f, .085f, .100f, .125f, .14f }.Select(r => new Vector2(r, r)).ToArray();
                 string upperArm = "upper_arm." + side, lowerArm = "lower_arm." + side;
@@ -192,6 +192,10 @@ namespace Shadow.RayRisk
                         positions.Add(centers[ring] + around); weights.Add(weigh(ring, around.normalized));
                     }
                 }
+                // The inside faces get a copy of the rings, inner vertices on, so their normals do
+                // not cancel the outside's on shared vertices.
+                int inner = positions.Count - start;
+                positions.AddRange(positions.GetRange(start, inner)); weights.AddRange(weights.GetRange(start, inner));
                 for (int ring = 0; ring + 1 < centers.Length; ring++) for (int side = 0; side < sides; side++)
                 {
                     // (side + 1) % sides closes the seam between the last and first column. The
@@ -199,13 +203,13 @@ namespace Shadow.RayRisk
                     int a = start + ring * sides + side, b = start + ring * sides + (side + 1) % sides;
                     int c = a + sides, d = b + sides;
                     // Each quad is emitted twice with opposite winding so it shows from inside and
-                    // outside.
-                    triangles.AddRange(new[] { a, c, b, b, c, d, a, b, c, b, d, c });
+                    // outside, the inside on the copied vertices.
+                    triangles.AddRange(new[] { a, c, b, b, c, d, a + inner, b + inner, c + inner, b + inner, d + inner, c + inner });
                 }
             }
             /// <summary>
             /// Must run after every Tube call, because the bindposes are built from the full bone
-            /// list as inverse bind matrices in that order. The robe's 600 vertices fit the default
+            /// list as inverse bind matrices in that order. The robe's 1200 vertices fit the default
             /// 16-bit index format.
             /// </summary>
             internal Mesh Build(Dictionary<string, Matrix4x4> bind)

@@ -76,11 +76,24 @@ namespace RayRisk.Tests
             Assert.DoesNotContain("RayRiskRobe", model);
             Assert.DoesNotContain("GunModel", model);
             Assert.Equal("lights: RayRiskSaberGlow #FFD140FF", Status("lights:"));
+            // The saber turns with the hand that holds it.
+            Transform hand = Rey.modelLocator.modelTransform.GetComponentsInChildren<Transform>(true).First(t => t.name == "hand.r");
+            Transform sword = hand.parent.Find("SwordModel");
+            Quaternion grip = Quaternion.Inverse(hand.rotation) * sword.rotation;
+            hand.localRotation = Quaternion.AngleAxis(90f, Vector3.right) * hand.localRotation;
+            Run("tick 1");
+            Assert.All(new[] { Vector3.forward, Vector3.up }, v => Assert.True(Vector3.Angle(hand.rotation * grip * v, sword.rotation * v) < 0.5f));
 
             Run("spawn skin 1", "tick 2");
             model = Status("model:");
             Assert.Contains("RayRiskBody #4C474CFF", model);
             Assert.Contains("RayRiskRobe", model);
+            // The robe is lit from both sides, and no sleeve ring shrinks to a point.
+            Mesh robe = Rey.modelLocator.modelTransform.GetComponentsInChildren<SkinnedMeshRenderer>(true).First(r => r.name == "RayRiskRobe").sharedMesh;
+            Assert.All(robe.normals, n => Assert.Equal(1f, n.magnitude, 3));
+            Vector3[] corners = robe.vertices; int[] triangles = robe.triangles;
+            for (int i = 0; i < triangles.Length; i += 3)
+                Assert.True(Vector3.Cross(corners[triangles[i + 1]] - corners[triangles[i]], corners[triangles[i + 2]] - corners[triangles[i]]).sqrMagnitude > 1e-10f);
             Assert.Equal("lights: RayRiskSaberGlow #FF1A0FFF", Status("lights:"));
 
             Run("spawn primary 2 secondary 4", "tick 2");
