@@ -38,20 +38,20 @@ namespace Shadow.RayRisk
         // The clip mirrored left-to-right: left and right segments swap, and the sideways axes flip.
         internal ReyClip Mirrored()
         {
-            System.Func<Vector3, Vector3> F = v => new Vector3(-v.x, v.y, v.z);
+            System.Func<Vector3, Vector3> mirror = v => new Vector3(-v.x, v.y, v.z);
             ReyClip m = new ReyClip { name = name + "_Mirrored", fps = fps, hitStartFrame = hitStartFrame, hitEndFrame = hitEndFrame,
-                frames = new Vector3[frames.Length][], root = root == null ? null : System.Array.ConvertAll(root, v => F(v)) };
+                frames = new Vector3[frames.Length][], root = root == null ? null : System.Array.ConvertAll(root, v => mirror(v)) };
             for (int f = 0; f < frames.Length; f++)
             {
                 Vector3[] s = frames[f], o = new Vector3[SegmentCount];
-                o[LeftUpperArm] = F(s[RightUpperArm]); o[RightUpperArm] = F(s[LeftUpperArm]);
-                o[LeftLowerArm] = F(s[RightLowerArm]); o[RightLowerArm] = F(s[LeftLowerArm]);
-                o[LeftThigh] = F(s[RightThigh]); o[RightThigh] = F(s[LeftThigh]);
-                o[LeftShin] = F(s[RightShin]); o[RightShin] = F(s[LeftShin]);
-                o[ChestUp] = F(s[ChestUp]); o[Blade] = F(s[Blade]);
+                o[LeftUpperArm] = mirror(s[RightUpperArm]); o[RightUpperArm] = mirror(s[LeftUpperArm]);
+                o[LeftLowerArm] = mirror(s[RightLowerArm]); o[RightLowerArm] = mirror(s[LeftLowerArm]);
+                o[LeftThigh] = mirror(s[RightThigh]); o[RightThigh] = mirror(s[LeftThigh]);
+                o[LeftShin] = mirror(s[RightShin]); o[RightShin] = mirror(s[LeftShin]);
+                o[ChestUp] = mirror(s[ChestUp]); o[Blade] = mirror(s[Blade]);
                 // A mirrored right axis is the mirror of the original left axis, so the sign is
                 // flipped again.
-                o[ChestRight] = -F(s[ChestRight]); o[HipRight] = -F(s[HipRight]);
+                o[ChestRight] = -mirror(s[ChestRight]); o[HipRight] = -mirror(s[HipRight]);
                 m.frames[f] = o;
             }
             return m;

@@ -44,28 +44,28 @@ namespace Shadow.RayRisk {
 			get {
 				if (!evadeLoaded) {
 					evadeLoaded = true;
-					ReyClip[] roll = Load(EvadeFileName, "Evade uses a plain dash");
-					if (roll != null) {
+					ReyClip[] clips = Load(EvadeFileName, "Evade uses a plain dash");
+					if (clips != null) {
 						/* A dash that does not travel cannot be an evade with distance, so the clips whose root
 						   stayed level are left out. A roll with sideways travel also brings its mirror, so it
 						   can be played in the other direction too. */
-						List<ReyClip> fine = new();
-						foreach (ReyClip clip in roll) {
+						List<ReyClip> kept = new();
+						foreach (ReyClip clip in clips) {
 							// Clips with no root track are skipped, and so are clips whose net
 							// move is under 0.1 (0.01 squared).
 							if (clip.root == null || clip.NetMove.sqrMagnitude < 0.01f) {
 								continue;
 							}
-							fine.Add(clip);
+							kept.Add(clip);
 							// Only rolls whose sideways travel passes 0.1 get a mirrored copy.
 							// Other dashes are kept once.
 							if (IsRoll(clip) && Mathf.Abs(clip.NetMove.x) > 0.1f) {
-								fine.Add(clip.Mirrored());
+								kept.Add(clip.Mirrored());
 							}
 						}
 						// If every clip is filtered out, the result is null rather than an empty
 						// array, so callers only need to test for null.
-						evades = fine.Count > 0 ? fine.ToArray() : null;
+						evades = kept.Count > 0 ? kept.ToArray() : null;
 					}
 				}
 				return evades;
@@ -313,11 +313,11 @@ namespace Shadow.RayRisk {
 						// actually follow. A negative count throws and drops the file.
 						rows = new List<Vector3[]>(int.Parse(parts[2], CultureInfo.InvariantCulture));
 					} else {
-						bool air = parts.Length == 39;
+						bool hasRoot = parts.Length == 39;
 						// A frame row before any header, or one with a field count other than 36
 						// or 39, stops the read. The message quotes at most the first 40
 						// characters.
-						if (current == null || parts.Length != 36 && !air) {
+						if (current == null || parts.Length != 36 && !hasRoot) {
 							throw new InvalidDataException("unexpected line: " + line.Substring(0, Mathf.Min(40, line.Length)));
 						}
 						Func<int, Vector3> vector = delegate(int i) {
@@ -326,14 +326,14 @@ namespace Shadow.RayRisk {
 								float.Parse(parts[i + 1], CultureInfo.InvariantCulture),
 								float.Parse(parts[i + 2], CultureInfo.InvariantCulture));
 						};
-						Vector3[] worksheet = new Vector3[12];
-						for (int i = 0; i < worksheet.Length; i++) {
+						Vector3[] segments = new Vector3[ReyClip.SegmentCount];
+						for (int i = 0; i < segments.Length; i++) {
 							// The twelve vectors are stored as unit directions. Root positions at
 							// fields 36 to 38 are kept as given, not normalized.
-							worksheet[i] = vector(i * 3).normalized;
+							segments[i] = vector(i * 3).normalized;
 						}
-						rows.Add(worksheet);
-						if (air) {
+						rows.Add(segments);
+						if (hasRoot) {
 							roots.Add(vector(36));
 						}
 					}

@@ -28,7 +28,7 @@ namespace Shadow.RayRisk
         /// </summary>
         private float clipRelease = float.PositiveInfinity;
         private float clipSpeed = 1f;
-        private float clipBlendOut = 0.12f;
+        private float clipBlendOut = ClipBlendOut;
         private bool clipLoop;
         private bool clipHold;
         private bool clipTurnBody;
@@ -275,72 +275,70 @@ namespace Shadow.RayRisk
             {
                 return;
             }
-            Transform pelvis = bones[1];
-            Transform chest = bones[2];
-            Transform upperLeg = bones[0];
-            Transform foot = bones[10];
-            if (clipTurnBody && SpinRoot && pelvis && chest && upperLeg && foot)
+            Transform leftThigh = bones[1];
+            Transform rightThigh = bones[2];
+            Transform stomach = bones[0];
+            Transform head = bones[10];
+            if (clipTurnBody && SpinRoot && leftThigh && rightThigh && stomach && head)
             {
-                Vector3 body0 = chest.position - pelvis.position;
-                Vector3 feet0 = foot.position - upperLeg.position;
+                Vector3 hipRight = rightThigh.position - leftThigh.position;
+                Vector3 up = head.position - stomach.position;
                 // Clip samples are in body space. Rotating them by body brings them into world
                 // space so they can be compared with live bone positions.
-                Vector3 body1 = body * clip.Sample(phase, 11);
-                Vector3 feet1 = body * clip.Sample(phase, 8);
+                Vector3 clipHipRight = body * clip.Sample(phase, ReyClip.HipRight);
+                Vector3 clipUp = body * clip.Sample(phase, ReyClip.ChestUp);
                 // Near-zero vectors are skipped so that LookRotation and the angle calculations
                 // get usable directions.
-                if (body0.sqrMagnitude > 0.000001f && feet0.sqrMagnitude > 0.000001f)
+                if (hipRight.sqrMagnitude > 0.000001f && up.sqrMagnitude > 0.000001f)
                 {
-                    Quaternion q0 = Quaternion.LookRotation(Vector3.Cross(body0, feet0), feet0);
-                    Quaternion q1 = Quaternion.LookRotation(Vector3.Cross(body1, feet1), feet1);
-                    SpinRoot.rotation = Quaternion.Slerp(Quaternion.identity, q1 * Quaternion.Inverse(q0), weight) * SpinRoot.rotation;
+                    Quaternion live = Quaternion.LookRotation(Vector3.Cross(hipRight, up), up);
+                    Quaternion sampled = Quaternion.LookRotation(Vector3.Cross(clipHipRight, clipUp), clipUp);
+                    SpinRoot.rotation = Quaternion.Slerp(Quaternion.identity, sampled * Quaternion.Inverse(live), weight) * SpinRoot.rotation;
                 }
             }
-            else if (SpinRoot && pelvis && chest)
+            else if (SpinRoot && leftThigh && rightThigh)
             {
-                // Without body turning, only the yaw between the live pelvis-to-chest line and the
-                // sampled chest vector is applied, taken after both are flattened onto the ground
+                // Without body turning, only the yaw between the live thigh-to-thigh line and the
+                // sampled hip axis is applied, taken after both are flattened onto the ground
                 // plane.
-                Vector3 from = Vector3.ProjectOnPlane(chest.position - pelvis.position, Vector3.up);
-                Vector3 to = Vector3.ProjectOnPlane(body * clip.Sample(phase, 11), Vector3.up);
+                Vector3 from = Vector3.ProjectOnPlane(rightThigh.position - leftThigh.position, Vector3.up);
+                Vector3 to = Vector3.ProjectOnPlane(body * clip.Sample(phase, ReyClip.HipRight), Vector3.up);
                 if (from.sqrMagnitude > 0.000001f && to.sqrMagnitude > 0.000001f)
                 {
                     Quaternion turn = Quaternion.AngleAxis(Vector3.SignedAngle(from, to, Vector3.up), Vector3.up);
                     SpinRoot.rotation = Quaternion.Slerp(Quaternion.identity, turn, weight) * SpinRoot.rotation;
                 }
             }
-            Transform headBone = bones[8];
-            Transform neck = bones[0];
-            Transform foreArm = bones[10];
-            Transform handBone = bones[13];
-            Transform lowerLeg = bones[14];
-            if (headBone && neck && foreArm && handBone && lowerLeg)
+            Transform chest = bones[8];
+            Transform leftUpperArm = bones[13];
+            Transform rightUpperArm = bones[14];
+            if (chest && stomach && head && leftUpperArm && rightUpperArm)
             {
-                Vector3 jaw0 = foreArm.position - neck.position;
-                Vector3 jaw1 = lowerLeg.position - handBone.position;
-                Vector3 g0 = body * clip.Sample(phase, 8);
-                Vector3 g1 = body * clip.Sample(phase, 9);
-                if (jaw0.sqrMagnitude > 0.000001f && jaw1.sqrMagnitude > 0.000001f)
+                Vector3 chestUp = head.position - stomach.position;
+                Vector3 chestRight = rightUpperArm.position - leftUpperArm.position;
+                Vector3 clipChestUp = body * clip.Sample(phase, ReyClip.ChestUp);
+                Vector3 clipChestRight = body * clip.Sample(phase, ReyClip.ChestRight);
+                if (chestUp.sqrMagnitude > 0.000001f && chestRight.sqrMagnitude > 0.000001f)
                 {
-                    Quaternion j0 = Quaternion.LookRotation(Vector3.Cross(jaw1, jaw0), jaw0);
-                    Quaternion j1 = Quaternion.LookRotation(Vector3.Cross(g1, g0), g0);
-                    headBone.rotation = Quaternion.Slerp(Quaternion.identity, j1 * Quaternion.Inverse(j0), weight) * headBone.rotation;
+                    Quaternion live = Quaternion.LookRotation(Vector3.Cross(chestRight, chestUp), chestUp);
+                    Quaternion sampled = Quaternion.LookRotation(Vector3.Cross(clipChestRight, clipChestUp), clipChestUp);
+                    chest.rotation = Quaternion.Slerp(Quaternion.identity, sampled * Quaternion.Inverse(live), weight) * chest.rotation;
                 }
             }
-            Arm(bones, false, body, clip.Sample(phase, 0), clip.Sample(phase, 1), weight);
-            Arm(bones, true, body, clip.Sample(phase, 2), clip.Sample(phase, 3), weight);
+            Arm(bones, false, body, clip.Sample(phase, ReyClip.LeftUpperArm), clip.Sample(phase, ReyClip.LeftLowerArm), weight);
+            Arm(bones, true, body, clip.Sample(phase, ReyClip.RightUpperArm), clip.Sample(phase, ReyClip.RightLowerArm), weight);
             // ClipLegWeight is clamped to 0..1 and scales only the legs. At 0, the legs keep
             // whatever pose they had before the clip.
             float legWeight = weight * Mathf.Clamp01(ClipLegWeight);
             if (legWeight > 0f)
             {
-                Leg(bones, false, body, clip.Sample(phase, 4), clip.Sample(phase, 5), legWeight);
-                Leg(bones, true, body, clip.Sample(phase, 6), clip.Sample(phase, 7), legWeight);
+                Leg(bones, false, body, clip.Sample(phase, ReyClip.LeftThigh), clip.Sample(phase, ReyClip.LeftShin), legWeight);
+                Leg(bones, true, body, clip.Sample(phase, ReyClip.RightThigh), clip.Sample(phase, ReyClip.RightShin), legWeight);
             }
-            BladeTarget = body * clip.Sample(phase, 10);
+            BladeTarget = body * clip.Sample(phase, ReyClip.Blade);
             BladeWeight = weight;
             float lookWeight = weight * Mathf.Clamp01(LookWeight);
-            if (foreArm && lookWeight > 0f && LookDirection.sqrMagnitude > 0.0001f)
+            if (head && lookWeight > 0f && LookDirection.sqrMagnitude > 0.0001f)
             {
                 Vector3 current = body * Vector3.forward;
                 // Turns at most 30 degrees from body forward toward the look direction. A
@@ -348,12 +346,12 @@ namespace Shadow.RayRisk
                 Vector3 limited = Vector3.RotateTowards(
                     current,
                     LookDirection.normalized,
-                    30f * Mathf.Deg2Rad,
+                    MaxHeadTurn * Mathf.Deg2Rad,
                     0f);
-                foreArm.rotation = Quaternion.Slerp(
+                head.rotation = Quaternion.Slerp(
                     Quaternion.identity,
                     Quaternion.FromToRotation(current, limited),
-                    lookWeight) * foreArm.rotation;
+                    lookWeight) * head.rotation;
             }
         }
         /// <summary>
