@@ -79,7 +79,7 @@ namespace Shadow.RayRisk
             };
         }
 
-        static bool IsRey(CharacterBody body) => body && body.baseNameToken == "RAYRISK_REY_NAME";
+        static bool IsRey(CharacterBody body) => body && body.baseNameToken == Plugin.ReyNameToken;
 
         static void OnServerDamageDealt(DamageReport report)
         {
@@ -133,20 +133,20 @@ namespace Shadow.RayRisk
         internal static void OnHudTargetChanged(HUD hud)
         {
             var target = hud.targetBodyObject ? hud.targetBodyObject.GetComponent<CharacterBody>() : null;
-            var outline = hud.GetComponent<ForceGrowth>();
+            var readout = hud.GetComponent<ForceGrowth>();
             if (!IsRey(target))
             {
-                if (outline)
+                if (readout)
                 {
-                    outline.target = null;
+                    readout.target = null;
                     // The component is kept for reuse; only the label is hidden.
-                    outline.label.gameObject.SetActive(false);
+                    readout.label.gameObject.SetActive(false);
                 }
                 return;
             }
-            if (!outline)
+            if (!readout)
             {
-                outline = hud.gameObject.AddComponent<ForceGrowth>();
+                readout = hud.gameObject.AddComponent<ForceGrowth>();
                 var tray = new GameObject("Force Growth", typeof(RectTransform));
                 var rect = (RectTransform)tray.transform;
                 rect.SetParent(hud.mainContainer.transform, false);
@@ -154,17 +154,17 @@ namespace Shadow.RayRisk
                 rect.pivot = new Vector2(0f, 0.5f);
                 rect.anchoredPosition = new Vector2(24f, 0f);
                 rect.sizeDelta = new Vector2(420f, 64f);
-                outline.label = tray.AddComponent<TextMeshProUGUI>();
+                readout.label = tray.AddComponent<TextMeshProUGUI>();
                 if (hud.levelText && hud.levelText.targetText)
-                    outline.label.font = hud.levelText.targetText.font;
-                outline.label.fontSize = 17f;
-                outline.label.raycastTarget = false;
+                    readout.label.font = hud.levelText.targetText.font;
+                readout.label.fontSize = 17f;
+                readout.label.raycastTarget = false;
             }
-            outline.target = target;
+            readout.target = target;
             // The -1 forces a redraw on the next Update even if rank and percent are unchanged.
-            outline.displayedRank = -1;
-            outline.label.gameObject.SetActive(true);
-            outline.Update();
+            readout.displayedRank = -1;
+            readout.label.gameObject.SetActive(true);
+            readout.Update();
         }
 
         void Update()

@@ -118,8 +118,8 @@ namespace Shadow.RayRisk
             if (!push && !pull || !PosedModel()) return false;
             var aerial = characterMotor && !characterMotor.isGrounded;
             var clip = ReyClips.ForceClip(push
-                ? aerial ? "hero_ForcePush_01_Trigger_Air_F" : "hero_ForcePush_01_Trigger_Static_F"
-                : aerial ? "hero_ForcePull_Air_Yank" : "hero_ForcePull_Yank");
+                ? aerial ? ReyClips.PushAir : ReyClips.PushGround
+                : aerial ? ReyClips.PullAir : ReyClips.PullGround);
             if (clip == null) return false;
             posedModel.PlayClip(clip, ForceClipSpeed, false, 0f, false);
             var horizontalSpeed = 0f;

@@ -57,7 +57,7 @@ namespace Shadow.RayRisk
             speed = isRoll ? Mathf.Max(0.1f, Plugin.RollSpeed.Value) : 1f;
             // A 1.2 s clip at RollSpeed 1.5 ends after 1.2 × 0.85 / 1.5 = 0.68 s. Speed is clamped
             // to at least 0.1 so the division stays finite.
-            duration = clip != null ? clip.Length * 0.85f / speed : FallbackDuration;
+            duration = clip != null ? clip.Length * EndFraction / speed : FallbackDuration;
 
             // The buff is added only on the server. The shielded flag makes OnExit remove only a
             // buff this state added.

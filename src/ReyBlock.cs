@@ -108,9 +108,9 @@ namespace Shadow.RayRisk
             }
             // The guard started from the ground, a walk, or a jump; play the matching Enter clip.
             stance = CurrentStance(Stance.Ground);
-            ReyClip enter = ReyClips.BlockClip(stance == Stance.Air ? "hero_DEF_Block_Enter_Air"
-                : stance == Stance.Walk ? "hero_DEF_Block_Enter_NAV" : "hero_DEF_Block_Enter")
-                ?? ReyClips.BlockClip("hero_DEF_Block_Enter");
+            ReyClip enter = ReyClips.BlockClip(stance == Stance.Air ? ReyClips.BlockAirEnter
+                : stance == Stance.Walk ? ReyClips.BlockWalkEnter : ReyClips.BlockEnter)
+                ?? ReyClips.BlockClip(ReyClips.BlockEnter);
             if (Rig() && enter != null)
             {
                 rig.PlayClip(enter, EnterSpeed, false, 0f, stance == Stance.Air);
@@ -258,13 +258,13 @@ namespace Shadow.RayRisk
                     {
                         // Air has no loop clip. The air Enter clip is reused, given its full
                         // length rather than looping.
-                        loop = ReyClips.BlockClip("hero_DEF_Block_Enter_Air");
+                        loop = ReyClips.BlockClip(ReyClips.BlockAirEnter);
                         if (loop != null) rig.PlayClip(loop, 1f, false, loop.Length, true);
                     }
                     else
                     {
-                        loop = ReyClips.BlockClip(stance == Stance.Walk ? "hero_DEF_Block_Loop_NAV" : "hero_CombatBlock_Idle")
-                            ?? ReyClips.BlockClip("hero_CombatBlock_Idle");
+                        loop = ReyClips.BlockClip(stance == Stance.Walk ? ReyClips.BlockWalkHold : ReyClips.BlockHold)
+                            ?? ReyClips.BlockClip(ReyClips.BlockHold);
                         if (loop != null) rig.PlayClip(loop, 1f, true);
                     }
                     holding = true;
@@ -331,17 +331,17 @@ namespace Shadow.RayRisk
             Util.PlaySound("Play_merc_sword_impact", gameObject);
             // The sound always plays. A new clip cannot cut in within 0.15 s of the last reaction.
             if (reaction != null && Time.time - reactionStart < ReactionRestart) return;
-            string d = local.x < -0.4f ? "L" : local.x > 0.4f ? "R" : "C";
+            string side = local.x < -0.4f ? "L" : local.x > 0.4f ? "R" : "C";
             // Successive parries alternate the 01 and 02 variants.
             parryAlt = !parryAlt;
             string variant = parryAlt ? "01" : "02";
             ReyClip parry;
             if (shot)
                 parry = ReyClips.ParryClip(stance == Stance.Air ? "hero_DEF_Reflect_Air_C_" + variant
-                    : d != "C" ? "hero_DEF_Reflect_" + d
+                    : side != "C" ? "hero_DEF_Reflect_" + side
                     : stance == Stance.Walk ? "hero_DEF_Reflect_NAV_C_" + variant
                     : "hero_DEF_Reflect_C_" + variant);
-            else parry = ReyClips.ParryClip("hero_DEF_ParryNeutral_Knockback_" + (local.y > 0.6f ? "C" : d));
+            else parry = ReyClips.ParryClip("hero_DEF_ParryNeutral_Knockback_" + (local.y > 0.6f ? "C" : side));
             if (parry != null) PlayReaction(parry, shot ? ParrySpeed : KnockbackParrySpeed, true);
         }
 
@@ -413,9 +413,9 @@ namespace Shadow.RayRisk
             if (Rig()) rig.Look(Vector3.zero, 0f);
             if (Rig() && ReyClips.Block != null)
             {
-                ReyClip exit = ReyClips.BlockClip(stance == Stance.Air ? "hero_DEF_Block_Exit_Air"
-                    : stance == Stance.Walk ? "hero_DEF_Block_Exit_NAV" : "hero_DEF_Block_Exit")
-                    ?? ReyClips.BlockClip("hero_DEF_Block_Exit");
+                ReyClip exit = ReyClips.BlockClip(stance == Stance.Air ? ReyClips.BlockAirExit
+                    : stance == Stance.Walk ? ReyClips.BlockWalkExit : ReyClips.BlockExit)
+                    ?? ReyClips.BlockClip(ReyClips.BlockExit);
                 if (exit != null) rig.PlayClip(exit, ExitSpeed);
                 else rig.StopClip();
             }
@@ -441,7 +441,7 @@ namespace Shadow.RayRisk
             {
                 active.TryGetValue(self.gameObject, out ReyBlock blocking);
                 // Throttled to one log per second, shared by all bodies.
-                if (blocking == null && self.body.baseNameToken == "RAYRISK_REY_NAME" && Time.time - lastUnblockedLog > 1f)
+                if (blocking == null && self.body.baseNameToken == Plugin.ReyNameToken && Time.time - lastUnblockedLog > 1f)
                 {
                     lastUnblockedLog = Time.time;
                     EntityStateMachine weapon = EntityStateMachine.FindByCustomName(self.gameObject, "Weapon");
@@ -491,9 +491,9 @@ namespace Shadow.RayRisk
                         CharacterBody attacker = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
                         if (melee && attacker)
                         {
-                            SetStateOnHurt shock = attacker.GetComponent<SetStateOnHurt>();
+                            SetStateOnHurt hurt = attacker.GetComponent<SetStateOnHurt>();
                             // Only attackers that can be stunned are.
-                            if (shock && shock.canBeStunned) shock.SetStun(ParryStun);
+                            if (hurt && hurt.canBeStunned) hurt.SetStun(ParryStun);
                         }
                         Template.Log.Info("Parry: " + (melee ? "melee hit" : "shot") + " from " + (source ? source.name : "unknown") + " parried.");
                         blocking.Parried(localHit, !melee);

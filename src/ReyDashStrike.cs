@@ -61,11 +61,10 @@ namespace Shadow.RayRisk {
 				duration = Mathf.Max(MinDuration, (clip.HitEnd - launchAt) / Speed);
 			}
 			float length = airborne ? AirDistance : GroundDistance;
-			// Speed eases linearly from start down to 0.55 of it, so the mean is 1.55/2 of start
-			// and the lunge covers its length within the duration. For example, ground over 0.3 s:
-			// 11 / 0.2325 ≈ 47.3 at the start and 26.0 at the end. The 1.55 is 1 + EndSpeedShare,
-			// so the two must change together.
-			startSpeed = length / (duration * 1.55f * 0.5f);
+			// Speed eases linearly from start down to EndSpeedShare of it, so the mean is
+			// (1 + EndSpeedShare) / 2 of start and the lunge covers its length within the duration.
+			// For example, ground over 0.3 s: 11 / 0.2325 ≈ 47.3 at the start and 26.0 at the end.
+			startSpeed = length / (duration * (1f + EndSpeedShare) * 0.5f);
 			// The buff is added only on the server. The shielded flag records this so OnExit
 			// removes only what was added.
 			if (NetworkServer.active && characterBody) {

@@ -43,7 +43,7 @@ namespace Shadow.RayRisk
                 ignoredFall = true;
             }
 
-            ReyClip enter = ReyClips.AirClip("hero_ATT_Saber_Focus_Air_Enter");
+            ReyClip enter = ReyClips.AirClip(ReyClips.SlamEnter);
             if (enter != null && Rig())
                 rig.PlayClip(enter, enter.Length / HangDuration * 0.6f, false);
 
@@ -81,7 +81,7 @@ namespace Shadow.RayRisk
             if (!diving && fixedAge >= HangDuration)
             {
                 diving = true;
-                ReyClip loop = ReyClips.AirClip("hero_ATT_Saber_Focus_Air_Loop");
+                ReyClip loop = ReyClips.AirClip(ReyClips.SlamLoop);
                 if (loop != null && Rig())
                     rig.PlayClip(loop, 1f, true);
             }
@@ -143,7 +143,7 @@ namespace Shadow.RayRisk
 
             Util.PlaySound("Play_merc_sword_impact", gameObject);
 
-            ReyClip exit = ReyClips.AirClip("hero_ATT_Saber_Focus_Air_Land");
+            ReyClip exit = ReyClips.AirClip(ReyClips.SlamLand);
             if (exit != null && Rig())
                 rig.PlayClip(exit, exit.Length / 0.7f, false);
         }

@@ -158,19 +158,19 @@ namespace Shadow.RayRisk
 			channel.icon = channel.icon ?? BundleIcon("texSpecialIcon") ?? icon;
 			var special = Force("ForceLightning", "RAYRISK_FORCELIGHTNING", "RAYRISK_FORCELIGHTNING_DESC", typeof(ForceLightning), ChannelMachine, 6f, "Force Lightning", "Hold to pour lightning from both hands into enemies near the crosshair for up to 8 seconds. Every enemy near the crosshair is struck by its own bolt.");
 			special.icon = special.icon ?? BundleIcon("texSpecialIcon") ?? icon;
-			var storm0 = Force("LightningStrike", "RAYRISK_LIGHTNINGSTRIKE", "RAYRISK_LIGHTNINGSTRIKE_DESC", typeof(LightningStrike), ChannelMachine, 8f, "Lightning Strike", "Call five bolts down from the sky onto the crosshair spot. Each one blasts everything around it.");
-			storm0.icon = storm0.icon ?? ReyHenryAssets.LoadIcon("RayRiskForceStorm") ?? icon;
-			var push0 = Force("ForcePushPrimary", "RAYRISK_PUSH_PRIMARY", "RAYRISK_PUSH_PRIMARY_DESC", typeof(ForcePush), "Weapon", 0f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
-			push0.icon = push0.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill1") ?? icon;
-			var pull0 = Force("ForcePullSecondary", "RAYRISK_PULL_SECONDARY", "RAYRISK_PULL_SECONDARY_DESC", typeof(ForcePull), "Weapon", 4f, "Force Pull", "Damage visible enemies within 6 degrees of the crosshair and pull them toward you. Bosses resist the pull.");
-			pull0.icon = pull0.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill0") ?? icon;
+			var strike = Force("LightningStrike", "RAYRISK_LIGHTNINGSTRIKE", "RAYRISK_LIGHTNINGSTRIKE_DESC", typeof(LightningStrike), ChannelMachine, 8f, "Lightning Strike", "Call five bolts down from the sky onto the crosshair spot. Each one blasts everything around it.");
+			strike.icon = strike.icon ?? ReyHenryAssets.LoadIcon("RayRiskForceStorm") ?? icon;
+			var primaryPush = Force("ForcePushPrimary", "RAYRISK_PUSH_PRIMARY", "RAYRISK_PUSH_PRIMARY_DESC", typeof(ForcePush), "Weapon", 0f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
+			primaryPush.icon = primaryPush.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill1") ?? icon;
+			var secondaryPull = Force("ForcePullSecondary", "RAYRISK_PULL_SECONDARY", "RAYRISK_PULL_SECONDARY_DESC", typeof(ForcePull), "Weapon", 4f, "Force Pull", "Damage visible enemies within 6 degrees of the crosshair and pull them toward you. Bosses resist the pull.");
+			secondaryPull.icon = secondaryPull.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill0") ?? icon;
 			// Variants are added in the listed order, so the first skill in each call is at index
 			// 0 of its family.
-			Skills.AddPrimarySkills(bodyPrefab, saber, saberCombo, punch, push0);
+			Skills.AddPrimarySkills(bodyPrefab, saber, saberCombo, punch, primaryPush);
 			var push = Force(1, typeof(ForcePush), "Weapon", 5f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
 			var block = Force("Block", "RAYRISK_BLOCK", "RAYRISK_BLOCK_DESC", typeof(ReyBlock), "Weapon", 0f, "Block", "Hold to raise Rey's lightsaber guard and face where you aim, moving slowly. Blocks all damage from in front of her and 80% of damage from behind. The guard lasts 3 seconds and refills when lowered; if it runs out it breaks until partly refilled. Raise it just as a hit lands to parry: enemy shots fly back at whoever fired them and melee attackers are stunned.");
 			block.mustKeyPress = true; block.icon = block.icon ?? BundleIcon("texSecondaryIcon") ?? icon; BlockSkill = block;
-			Skills.AddSecondarySkills(bodyPrefab, push, pull0, channel, block, gun);
+			Skills.AddSecondarySkills(bodyPrefab, push, secondaryPull, channel, block, gun);
 			var dash = Force(2, typeof(ForceDash), "Body", 0f, "Force Dash", "Burst a short way in the direction you aim, or hold to keep dashing where you aim for up to 3 seconds. No cooldown. While dashing Rey is a blur: she takes no damage, throws nearby enemies away, and turns enemy projectiles back on their owners.");
 			var evade = Force("Evade", "RAYRISK_EVADE", "RAYRISK_EVADE_DESC", typeof(ReyEvade), "Body", 3f, "Evade", "Side-step about 4 meters toward the way you are moving, or backward when standing still. Press again during the step to roll. Rey cannot be damaged while evading or rolling. 2 charges.");
 			// Set after creation because Force always builds one stock. With rechargeStock 1, each
@@ -182,11 +182,11 @@ namespace Shadow.RayRisk
 			var meditation = Force(3, typeof(ForceMeditation), ChannelMachine, 3f, "Force Meditation", "Float in meditation, lift nearby enemies into the air, and damage them while they hover.");
 			var storm = Force("ForceStorm", typeof(ForceStorm), ChannelMachine, 20f, "Force Storm", "Lift and damage enemies across a wide area for five seconds.");
 			var choke = Force("ForceChoke", typeof(ForceChoke), ChannelMachine, 3f, "Force Choke", "Suspend enemies within double your base Force range and deal rapid chip damage for 2.4 seconds.");
-			var push1 = Force("ForcePushSpecial", "RAYRISK_PUSH_SPECIAL", "RAYRISK_PUSH_SPECIAL_DESC", typeof(ForcePush), "Weapon", 5f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
-			push1.icon = push1.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill1") ?? icon;
-			var pull1 = Force("ForcePullSpecial", "RAYRISK_PULL_SPECIAL", "RAYRISK_PULL_SPECIAL_DESC", typeof(ForcePull), "Weapon", 4f, "Force Pull", "Damage visible enemies within 6 degrees of the crosshair and pull them toward you. Bosses resist the pull.");
-			pull1.icon = pull1.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill0") ?? icon;
-			Skills.AddSpecialSkills(bodyPrefab, storm0, special, storm, push1, pull1, meditation, choke);
+			var specialPush = Force("ForcePushSpecial", "RAYRISK_PUSH_SPECIAL", "RAYRISK_PUSH_SPECIAL_DESC", typeof(ForcePush), "Weapon", 5f, "Force Push", "Blast enemies outward in all directions. Nearby enemies receive stronger knockback.");
+			specialPush.icon = specialPush.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill1") ?? icon;
+			var specialPull = Force("ForcePullSpecial", "RAYRISK_PULL_SPECIAL", "RAYRISK_PULL_SPECIAL_DESC", typeof(ForcePull), "Weapon", 4f, "Force Pull", "Damage visible enemies within 6 degrees of the crosshair and pull them toward you. Bosses resist the pull.");
+			specialPull.icon = specialPull.icon ?? ReyHenryAssets.LoadIcon("RayRiskSkill0") ?? icon;
+			Skills.AddSpecialSkills(bodyPrefab, strike, special, storm, specialPush, specialPull, meditation, choke);
 		}
 		/// <summary>
 		/// Returns null when the bundle or the sprite is missing, so callers can chain ?? to a
@@ -239,7 +239,7 @@ namespace Shadow.RayRisk
 		public override void InitializeSkins()
 		{
 			var manager = prefabCharacterModel.gameObject.AddComponent<ModelSkinController>();
-			var robe = prefabCharacterModel.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "RayRiskRobe");
+			var robe = prefabCharacterModel.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == ReyRobe.ObjectName);
 			// When the robe is missing, both skins get no object activations rather than a
 			// reference to a missing object.
 			System.Func<bool, SkinDefParams.GameObjectActivation[]> activations = shown => robe ? new SkinDefParams.GameObjectActivation[]

@@ -73,9 +73,8 @@ namespace Shadow.RayRisk
         {
             normal = Vector3.zero;
             var from = body.corePosition;
-            var direction = side;
             var range = WallReach + body.radius;
-            if (!Physics.Raycast(from, direction, out var hit, range, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(from, side, out var hit, range, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 return false;
             }
@@ -243,7 +242,7 @@ namespace Shadow.RayRisk
             // refund.
             motor.jumpCount = jumpsAtStart;
             ReyDoubleJump.RefundAirJump(motor, body);
-            var clip = ReyClips.WallRunClip(wallOnLeft ? "hero_Wall_JumpOFF_L" : "hero_Wall_JumpOFF_R");
+            var clip = ReyClips.WallRunClip(wallOnLeft ? ReyClips.WallJumpOffLeft : ReyClips.WallJumpOffRight);
             if (clip != null && Rig())
             {
                 rig.PlayClip(clip, 1.3f);
@@ -273,7 +272,7 @@ namespace Shadow.RayRisk
             // clip.
             if (enter)
             {
-                var entry = ReyClips.WallRunClip(wallOnLeft ? "hero_WallRun_Enter_L" : "hero_WallRun_Enter_R");
+                var entry = ReyClips.WallRunClip(wallOnLeft ? ReyClips.WallEnterLeft : ReyClips.WallEnterRight);
                 if (entry != null)
                 {
                     rig.PlayClip(entry, EnterSpeed);
@@ -284,11 +283,11 @@ namespace Shadow.RayRisk
                     return;
                 }
             }
-            var run = ReyClips.WallRunClip(wallOnLeft ? "hero_NAV_Wallrun_L" : "hero_NAV_Wallrun_R");
+            var run = ReyClips.WallRunClip(wallOnLeft ? ReyClips.WallRunLeft : ReyClips.WallRunRight);
             if (run == null) return;
             // Loop speed follows run speed relative to 9.3, clamped to 0.8..2.2. Example: runSpeed
             // 13.7 plays at about 1.47.
-            var speed = Mathf.Clamp(runSpeed / Mathf.Max(1f, 9.3f), 0.8f, 2.2f);
+            var speed = Mathf.Clamp(runSpeed / Mathf.Max(1f, ReyClips.WallRunNativeSpeed), 0.8f, 2.2f);
             rig.PlayClip(run, speed, true);
             rig.ClipLegWeight = 1f;
         }

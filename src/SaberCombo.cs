@@ -42,8 +42,8 @@ namespace Shadow.RayRisk
             }
 
             clip = ReyClips.Combo != null ? ReyClips.Combo[slash] : null;
-            ReyClip air2 = air ? ReyClips.AirClip(slash == 1 ? "hero_ATT_Air_Saber_02" : "hero_ATT_Air_Saber_01") : null;
-            if (air2 != null) clip = air2;
+            ReyClip airClip = air ? ReyClips.AirClip(slash == 1 ? ReyClips.AirSwing2 : ReyClips.AirSwing1) : null;
+            if (airClip != null) clip = airClip;
 
             hitboxGroupName = "SwordGroup";
             damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Primary);
@@ -53,7 +53,7 @@ namespace Shadow.RayRisk
             bonusForce = Vector3.zero;
             hitStopDuration = 0.012f;
             attackRecoil = 0.5f;
-            hitHopVelocity = air2 != null ? 7f : 4f;
+            hitHopVelocity = airClip != null ? 7f : 4f;
 
             swingSoundString = "Play_merc_sword_swing";
             muzzleString = slash == 1 ? "SwingRight" : "SwingLeft";
