@@ -51,12 +51,12 @@ namespace Shadow.RayRisk
             if (!File.Exists(file)) return null;
             // LoadImage replaces the 2x2 size with the image's own size. Mip maps are requested so
             // trilinear filtering has levels to blend.
-            Texture2D b = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-            b.name = "RayRisk" + name;
-            if (!b.LoadImage(File.ReadAllBytes(file), true)) { Log.Warning("Unreadable texture " + file); return null; }
-            b.filterMode = FilterMode.Trilinear;
-            b.anisoLevel = 4;
-            return b;
+            Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, true);
+            texture.name = "RayRisk" + name;
+            if (!texture.LoadImage(File.ReadAllBytes(file), true)) { Log.Warning("Unreadable texture " + file); return null; }
+            texture.filterMode = FilterMode.Trilinear;
+            texture.anisoLevel = 4;
+            return texture;
         }
         /// <summary>
         /// Pivot at the centre, 100 pixels per unit. Returns null when the texture is missing.

@@ -29,7 +29,7 @@ namespace Shadow.RayRisk
             yield return seeker;
             // If the body prefab fails to load, primary is null and Icon stays unset.
             GenericSkill primary = seeker.Result ? seeker.Result.GetComponent<SkillLocator>().primary : null;
-            if (primary && primary.skillFamily) Icon = primary.skillFamily.variants[(int)primary.skillFamily.defaultVariantIndex].skillDef.icon;
+            if (primary && primary.skillFamily) Icon = primary.skillFamily.variants[primary.skillFamily.defaultVariantIndex].skillDef.icon;
 
             var copies = new Dictionary<string, GameObject>();
             var materials = new Dictionary<Material, Material>();
@@ -64,16 +64,16 @@ namespace Shadow.RayRisk
                         foreach (FieldInfo field in behaviour.GetType().GetFields())
                         {
                             if (field.IsStatic || field.FieldType != typeof(GameObject)) continue;
-                            var object_ = (GameObject)field.GetValue(behaviour);
-                            if (!object_) continue;
+                            var target = (GameObject)field.GetValue(behaviour);
+                            if (!target) continue;
                             // A reference is swapped only when its target's name matches an
                             // already cloned prefab.
-                            if (!copies.TryGetValue(object_.name, out GameObject replacement))
+                            if (!copies.TryGetValue(target.name, out GameObject replacement))
                             {
                                 // The finisher's explosion is the only target cloned on demand.
                                 // Any other unmatched reference is left unchanged.
-                                if (suffix != "FinisherProjectile" || object_.name != "SoulSearchExplosionVFX") continue;
-                                replacement = PrefabAPI.InstantiateClone(object_, "RayRiskWhiteSoulSearchExplosionVFX", false);
+                                if (suffix != "FinisherProjectile" || target.name != "SoulSearchExplosionVFX") continue;
+                                replacement = PrefabAPI.InstantiateClone(target, "RayRiskWhiteSoulSearchExplosionVFX", false);
                                 replacement.transform.localScale *= 0.7f;
                                 var effect = replacement.GetComponent<RoR2.EffectComponent>();
                                 if (effect.applyScale && !effect.noEffectData) replacement.AddComponent<FinisherExplosionScale>();
@@ -90,7 +90,7 @@ namespace Shadow.RayRisk
                                 // Stored under the original name, so a second field pointing at
                                 // the same explosion reuses this clone instead of cloning it
                                 // again.
-                                copies.Add(object_.name, replacement);
+                                copies.Add(target.name, replacement);
                             }
                             field.SetValue(behaviour, replacement);
                         }
@@ -186,12 +186,12 @@ namespace Shadow.RayRisk
                     // _BumpMap) are skipped because their channels encode surface direction, not
                     // colour. "Cloud" and "Distort" names, matched case-sensitively, are also left
                     // as they are.
-                    if (material.GetTexture(id) is Texture2D source_ &&
+                    if (material.GetTexture(id) is Texture2D sourceTexture &&
                         name.IndexOf("Normal", System.StringComparison.OrdinalIgnoreCase) < 0 &&
                         name != "_BumpMap" && !name.Contains("Cloud") && !name.Contains("Distort"))
                     {
-                        if (!textures.TryGetValue(source_, out Texture2D neutral))
-                            textures.Add(source_, neutral = NeutralTexture(source_));
+                        if (!textures.TryGetValue(sourceTexture, out Texture2D neutral))
+                            textures.Add(sourceTexture, neutral = NeutralTexture(sourceTexture));
                         material.SetTexture(id, neutral);
                     }
                 }

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Shadow.RayRisk
 {
-    /// <summary>Saber props show while a Force skill is equipped, the scoped gun while the gun skill is.</summary>
+    /// <summary>Saber props show while a saber skill is equipped, the gun while the gun skill is.</summary>
     public sealed class ReyWeaponLoadout : MonoBehaviour
     {
         SkillLocator skills;
@@ -29,12 +29,12 @@ namespace Shadow.RayRisk
                 }
             }
             // Both flags can be true at once, such as a saber primary with the gun secondary.
-            var force = skills
+            var saber = skills
                 && ((skills.primary && (skills.primary.baseSkill == ReySurvivor.SaberSkill || skills.primary.baseSkill == ReySurvivor.SaberComboSkill))
                     || (skills.secondary && skills.secondary.baseSkill == ReySurvivor.BlockSkill)
                     || (skills.utility && skills.utility.baseSkill == ReySurvivor.DashStrikeSkill));
-            var scope = skills && skills.secondary && skills.secondary.baseSkill == ReySurvivor.GunSkill;
-            model.ShowWeapons(force, scope);
+            var gun = skills && skills.secondary && skills.secondary.baseSkill == ReySurvivor.GunSkill;
+            model.ShowWeapons(saber, gun);
         }
     }
 }

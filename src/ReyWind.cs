@@ -74,30 +74,30 @@ namespace Shadow.RayRisk
             }
             // Each call makes its own object, which destroys itself after life seconds.
             var host = new GameObject("RayRiskWind");
-            var fan = host.AddComponent<ReyWind>();
-            fan.origin = origin;
+            var wind = host.AddComponent<ReyWind>();
+            wind.origin = origin;
             // A zero axis falls back to world forward; a vertical axis makes side zero, so it
             // falls back to world right. axis, side and up then form an orthogonal frame.
-            fan.axis = axis.sqrMagnitude > 0.0001f ? axis.normalized : Vector3.forward;
-            fan.side = Vector3.Cross(Vector3.up, fan.axis);
-            if (fan.side.sqrMagnitude < 0.0001f) fan.side = Vector3.right;
-            fan.side.Normalize();
-            fan.up = Vector3.Cross(fan.axis, fan.side).normalized;
-            fan.cone = cone;
-            fan.inward = inward;
-            fan.ring = ring;
-            fan.reach = reach;
-            fan.life = life;
-            fan.born = Time.time;
-            fan.Scatter();
-            fan.mesh = new Mesh { name = "RayRiskWind" };
+            wind.axis = axis.sqrMagnitude > 0.0001f ? axis.normalized : Vector3.forward;
+            wind.side = Vector3.Cross(Vector3.up, wind.axis);
+            if (wind.side.sqrMagnitude < 0.0001f) wind.side = Vector3.right;
+            wind.side.Normalize();
+            wind.up = Vector3.Cross(wind.axis, wind.side).normalized;
+            wind.cone = cone;
+            wind.inward = inward;
+            wind.ring = ring;
+            wind.reach = reach;
+            wind.life = life;
+            wind.born = Time.time;
+            wind.Scatter();
+            wind.mesh = new Mesh { name = "RayRiskWind" };
             // Rebuilt every frame.
-            fan.mesh.MarkDynamic();
-            host.AddComponent<MeshFilter>().sharedMesh = fan.mesh;
-            var shown = host.AddComponent<MeshRenderer>();
-            shown.sharedMaterial = material;
-            shown.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            shown.receiveShadows = false;
+            wind.mesh.MarkDynamic();
+            host.AddComponent<MeshFilter>().sharedMesh = wind.mesh;
+            var renderer = host.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = material;
+            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            renderer.receiveShadows = false;
         }
 
         void Scatter()
