@@ -4,11 +4,11 @@ using Xunit;
 
 namespace RayRisk.Tests
 {
-    /// <summary>Jobs 5 to 11: the attacks, each pressed as the player would on the example's enemies.</summary>
+    /// <summary>The attacks, each pressed as the player would on the example's enemies.</summary>
     public sealed class AttackTests : Scene
     {
         [Fact]
-        public void Job05_SaberSwingsTwice()
+        public void SaberSwingsTwice()
         {
             Run("spawn", "enemy Lemurian 0 1 2.5", "tick 2", "press primary", "tick 35", "press primary", "tick 60");
             Assert.Equal(2, Hits(Enemy()));
@@ -16,7 +16,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job06_SaberComboHitsThreeTimesThenSlams()
+        public void SaberComboHitsThreeTimesThenSlams()
         {
             Run("spawn primary 1", "enemy Golem 0 1 2.5", "tick 2", "press primary", "tick 35", "press primary", "tick 35", "press primary", "tick 80");
             Assert.Equal(3, Hits(Enemy("Golem")));
@@ -32,7 +32,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job07_SpiritPunchFiresThreeShotsAndTheThirdExplodes()
+        public void SpiritPunchFiresThreeShotsAndTheThirdExplodes()
         {
             Run("spawn primary 2", "enemy Golem 0 1 8", "tick 2", "press primary", "tick 30", "press primary", "tick 30", "press primary", "tick 60");
             Assert.Equal(3, EffectManager.Spawned.FindAll(e => e == "RayRiskWhiteSpiritPunchMuzzleFlashVFX").Count);
@@ -46,7 +46,7 @@ namespace RayRisk.Tests
         [InlineData("primary", 3)]
         [InlineData("secondary", 0)]
         [InlineData("special", 3)]
-        public void Job08_ForcePushThrowsEnemiesOutward(string slot, int variant)
+        public void ForcePushThrowsEnemiesOutward(string slot, int variant)
         {
             Run($"spawn {slot} {variant}", "enemy Lemurian 0 1 5", "enemy Lemurian -6 1 0", "tick 2", "press " + slot);
             foreach (string name in new[] { "Lemurian", "Lemurian2" })
@@ -62,7 +62,7 @@ namespace RayRisk.Tests
         [Theory]
         [InlineData("secondary", 1)]
         [InlineData("special", 4)]
-        public void Job09_ForcePullDrawsTheEnemyIn(string slot, int variant)
+        public void ForcePullDrawsTheEnemyIn(string slot, int variant)
         {
             Run($"spawn {slot} {variant}", "enemy Golem 0 1 10", "tick 2", "press " + slot);
             // 3.5 m/s for each metre past 2 m, less one step of ground friction.
@@ -71,7 +71,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job10_LightningPistolBoltJumpsToASecondEnemy()
+        public void LightningPistolBoltJumpsToASecondEnemy()
         {
             Run("spawn secondary 4", "enemy Golem 0 1 10", "enemy Golem 4 1 14", "enemy Golem 0 1 -10", "tick 2", "press secondary", "tick 5");
             Assert.Equal(12f * 4f, Dealt(Enemy("Golem")), 2);
@@ -82,7 +82,7 @@ namespace RayRisk.Tests
         [Theory]
         [InlineData("secondary", 2, "Weapon2", 4)]
         [InlineData("special", 1, "RayRiskForceChannel", 8)]
-        public void Job11_ForceLightningPoursWhileHeldUpToItsLimit(string slot, int variant, string machine, int seconds)
+        public void ForceLightningPoursWhileHeldUpToItsLimit(string slot, int variant, string machine, int seconds)
         {
             Run($"spawn {slot} {variant}", "enemy Golem 0 1 10", "tick 2", "hold " + slot, $"tick {seconds * 50 - 5}");
             Assert.StartsWith("ForceLightning", State(Rey, machine));

@@ -3,11 +3,11 @@ using Xunit;
 
 namespace RayRisk.Tests
 {
-    /// <summary>Jobs 16 to 20: the channelled and called-down Force skills, and the stun mark.</summary>
+    /// <summary>The channelled and called-down Force skills, and the stun mark.</summary>
     public sealed class ForceTests : Scene
     {
         [Fact]
-        public void Job16_LightningStrikeCallsFiveBoltsUnderTheCrosshair()
+        public void LightningStrikeCallsFiveBoltsUnderTheCrosshair()
         {
             Run("spawn special 0", "enemy Golem 0 1 10", "enemy Golem 0 1 25", "tick 2", "aim 0 -1 10", "press special", "tick 60");
             Assert.Equal(5, Hits(Enemy("Golem")));
@@ -17,7 +17,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job17_ForceStormLiftsAndHurtsAcrossItsRadius()
+        public void ForceStormLiftsAndHurtsAcrossItsRadius()
         {
             Run("spawn special 2", "enemy Golem 0 1 30", "enemy Golem 0 1 70", "tick 2", "press special", "tick 30");
             Assert.Equal("ForceStorm", State(Rey, "RayRiskForceChannel"));
@@ -29,7 +29,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job18_ForceMeditationHoldsEnemiesHovering()
+        public void ForceMeditationHoldsEnemiesHovering()
         {
             Run("spawn special 5", "enemy Lemurian 0 1 10", "tick 2", "press special", "tick 100");
             Assert.Equal(4f, Enemy().transform.position.y, 0);
@@ -39,7 +39,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job19_ForceChokeSuspendsAndChipsWithinDoubleRange()
+        public void ForceChokeSuspendsAndChipsWithinDoubleRange()
         {
             Run("spawn special 6", "enemy Lemurian 0 1 100", "enemy Lemurian 0 1 170", "tick 2", "press special", "tick 60");
             Assert.True(Enemy().transform.position.y > 1.5f);
@@ -50,7 +50,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job20_ForceStunMarkRaisesDamageTakenForASecond()
+        public void ForceStunMarkRaisesDamageTakenForASecond()
         {
             Run("spawn primary 3", "enemy Golem 0 1 5", "tick 2", "press primary", "tick 1");
             Assert.Equal(1, Buff(Enemy("Golem"), "RayRiskForceStunned"));

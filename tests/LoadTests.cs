@@ -12,11 +12,11 @@ using Xunit;
 
 namespace RayRisk.Tests
 {
-    /// <summary>Jobs 1 to 4: what loading gives, the select screen, the model and Force Growth.</summary>
+    /// <summary>What loading gives, the select screen, the model and Force Growth.</summary>
     public sealed class LoadTests : Scene
     {
         [Fact]
-        public void Job01_LoadWritesTheConfigAndRegistersRey()
+        public void LoadWritesTheConfigAndRegistersRey()
         {
             string path = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config", "shadow.ror2.reyskywalker.cfg");
             // Written by this run, not left from an earlier one.
@@ -49,7 +49,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job02_SelectTintsReyAndRestoresAnother()
+        public void SelectTintsReyAndRestoresAnother()
         {
             Run("select Commando");
             Graphic[] graphics = Host.Select.GetComponentsInChildren<Graphic>(true);
@@ -65,7 +65,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job03_ModelSkinsAndWeaponsByLoadout()
+        public void ModelSkinsAndWeaponsByLoadout()
         {
             Run("spawn", "tick 2");
             Assert.Contains("ReyHandL, ReyHandR", Out.ToString());
@@ -103,7 +103,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job04_ForceGrowthLevelsFromDamageDealt()
+        public void ForceGrowthLevelsFromDamageDealt()
         {
             Set(Plugin.DamagePerForceLevel, 25f);
             Run("spawn", "enemy Lemurian 0 1 2.5", "tick 2", "press primary", "tick 40");

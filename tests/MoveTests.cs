@@ -5,13 +5,13 @@ using Xunit;
 
 namespace RayRisk.Tests
 {
-    /// <summary>Jobs 12 to 15 and 21 to 23: guarding, dashing, evading, jumping, wall running, clips.</summary>
+    /// <summary>Guarding, dashing, evading, jumping, wall running, clips.</summary>
     public sealed class MoveTests : Scene
     {
         ReyHenryModel Rig => Rey.modelLocator.modelTransform.GetComponentInChildren<ReyHenryModel>();
 
         [Fact]
-        public void Job12_BlockStopsHitsFromTheFrontAndMostFromBehind()
+        public void BlockStopsHitsFromTheFrontAndMostFromBehind()
         {
             Run("spawn secondary 3", "enemy Lemurian 0 1 3", "enemy Lemurian 0 1 -3", "tick 2", "hold secondary", "tick 30");
             Assert.Equal("ReyBlock", State(Rey, "Weapon"));
@@ -30,7 +30,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job13_ForceDashBurstsUntouchableThrowsEnemiesAndSlides()
+        public void ForceDashBurstsUntouchableThrowsEnemiesAndSlides()
         {
             Run("spawn", "enemy Lemurian 0 1 12", "tick 2", "press utility", "tick 3");
             Assert.Equal("ForceDash", State(Rey, "Body"));
@@ -50,7 +50,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job14_EvadeStepsBackUntouchableWithTwoCharges()
+        public void EvadeStepsBackUntouchableWithTwoCharges()
         {
             Run("spawn utility 1", "tick 2", "press utility", "tick 3");
             Assert.Equal("ReyEvade", State(Rey, "Body"));
@@ -67,7 +67,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job15_DashStrikeLungesAndCutsThroughUntouchable()
+        public void DashStrikeLungesAndCutsThroughUntouchable()
         {
             Run("spawn utility 2", "enemy Golem 0 1 6", "tick 2", "press utility", "tick 3");
             Assert.Equal("ReyDashStrike", State(Rey, "Body"));
@@ -80,7 +80,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job21_AirJumpFlipsAndASkillGivesItBack()
+        public void AirJumpFlipsAndASkillGivesItBack()
         {
             ClipFile("kal_flip.clip", Clip("hero_ForceFlip_Forward", 5));
             Run("spawn", "tick 2", "press jump", "tick 5");
@@ -97,7 +97,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job22_WallRunRidesAlongAWall()
+        public void WallRunRidesAlongAWall()
         {
             // Running at 7 m/s beside a wall on her left, she jumps: the run takes her at 1.35 times
             // her sprint speed along the wall (a plain jump keeps 7 m/s), and holds her climb low:
@@ -109,7 +109,7 @@ namespace RayRisk.Tests
         }
 
         [Fact]
-        public void Job23_LocalClipsDriveEvadeAndChainARoll()
+        public void LocalClipsDriveEvadeAndChainARoll()
         {
             ClipFile("kal_evade.clip", Clip("hero_Evade_Back", 7, rooted: 7, step: new Vector3(0f, 0f, -0.5f)),
                 Clip("hero_Roll_Back", 7, rooted: 7, step: new Vector3(0f, 0f, -1f)));

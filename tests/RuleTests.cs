@@ -10,7 +10,7 @@ using Xunit;
 
 namespace RayRisk.Tests
 {
-    /// <summary>The rules the jobs rest on, each at and around its edges.</summary>
+    /// <summary>The rules the skills rest on, each at and around its edges.</summary>
     public sealed class RuleTests : Scene
     {
         // At 1000 a level, level n costs 1000 n (n + 1) / 2 in all: 1000, 3000, ... 55000 for ten, the cap.
