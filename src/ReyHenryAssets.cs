@@ -246,10 +246,10 @@ namespace Shadow.RayRisk
                 out Light glow, out Transform blade, out Transform tip));
             // Written once, after every new renderer has been added.
             if (model) model.baseRendererInfos = infos.ToArray();
-            ReyHenryModel motion = root.AddComponent<ReyHenryModel>();
+            ReyHenryModel rig = root.AddComponent<ReyHenryModel>();
             // Setup needs bind to already hold the fitted positions.
-            motion.Setup(source, boneSlots, bind, fit.Keys);
-            motion.SetSaber(glow, blade, tip);
+            rig.Setup(source, boneSlots, bind, fit.Keys);
+            rig.SetSaber(glow, blade, tip);
             AddHandMarkers(root, source, boneSlots);
             Log.Info("Attached Rey's model to " + root.name);
         }
